@@ -29,7 +29,7 @@ public static class DatabaseMigration
             // Create DbUp upgrader
             var upgrader =
                 DeployChanges.To
-                    .SQLiteDatabase(connectionString)
+                    .SqliteDatabase(connectionString)
                     .WithScriptsEmbeddedInAssembly(Assembly.GetExecutingAssembly())
                     .WithTransactionPerScript()
                     .LogToConsole()
@@ -158,7 +158,7 @@ public static class DatabaseMigration
     {
         // No journal or transaction settings are needed just to read the executed-scripts table.
         var upgrader = DeployChanges.To
-            .SQLiteDatabase(connectionString)
+            .SqliteDatabase(connectionString)
             .WithScriptsEmbeddedInAssembly(Assembly.GetExecutingAssembly())
             .Build();
 
@@ -171,7 +171,7 @@ public static class DatabaseMigration
     public static IEnumerable<string> GetScriptsToExecute(string connectionString)
     {
         var upgrader = DeployChanges.To
-            .SQLiteDatabase(connectionString)
+            .SqliteDatabase(connectionString)
             .WithScriptsEmbeddedInAssembly(Assembly.GetExecutingAssembly())
             .Build();
 
@@ -184,7 +184,7 @@ public static class DatabaseMigration
     public static bool IsUpgradeRequired(string connectionString)
     {
         var upgrader = DeployChanges.To
-            .SQLiteDatabase(connectionString)
+            .SqliteDatabase(connectionString)
             .WithScriptsEmbeddedInAssembly(Assembly.GetExecutingAssembly())
             .Build();
 

@@ -1,6 +1,5 @@
 using Dapper;
 using Microsoft.Data.Sqlite;
-using EvmeVan.Data.Common;
 using EvmeVan.Data.Entities;
 
 namespace EvmeVan.Data.Repositories;

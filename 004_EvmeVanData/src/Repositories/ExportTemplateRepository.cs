@@ -1,5 +1,4 @@
 using Dapper;
-using EvmeVan.Data.Common;
 using EvmeVan.Data.Entities;
 
 namespace EvmeVan.Data.Repositories;
