@@ -14,19 +14,19 @@ public static class MappingExtensions
     /// <summary>
     /// Converts nullable int to bool (1 = true, 0 or null = false).
     /// </summary>
-    public static bool IntToBool(int? value)
+    public static bool IntToBool(this int? value)
         => value.HasValue && value.Value == 1;
 
     /// <summary>
     /// Converts bool to int (1 = true, 0 = false).
     /// </summary>
-    public static int BoolToInt(bool value)
+    public static int BoolToInt(this bool value)
         => value ? 1 : 0;
 
     /// <summary>
     /// Converts Unix timestamp to DateTimeOffset.
     /// </summary>
-    public static DateTimeOffset? UnixToDateTimeOffset(long? unixTimestamp)
+    public static DateTimeOffset? UnixToDateTimeOffset(this long? unixTimestamp)
     {
         // Zero and negative values count as "no date", so times before 1970 can never be read
         // back.
@@ -37,9 +37,15 @@ public static class MappingExtensions
     }
 
     /// <summary>
+    /// Converts a non-nullable Unix timestamp to DateTimeOffset, for extension-style calls.
+    /// </summary>
+    public static DateTimeOffset? UnixToDateTimeOffset(this long unixTimestamp)
+        => UnixToDateTimeOffset((long?)unixTimestamp);
+
+    /// <summary>
     /// Converts DateTimeOffset to Unix timestamp.
     /// </summary>
-    public static long DateTimeOffsetToUnix(DateTimeOffset? dateTimeOffset)
+    public static long DateTimeOffsetToUnix(this DateTimeOffset? dateTimeOffset)
     {
         // Null becomes 0, which UnixToDateTimeOffset reads back as null.
         if (!dateTimeOffset.HasValue)
@@ -51,7 +57,7 @@ public static class MappingExtensions
     /// <summary>
     /// Converts string to DateTimeOffset (for ISO 8601 dates).
     /// </summary>
-    public static DateTimeOffset? Iso8601ToDateTimeOffset(string? iso8601String)
+    public static DateTimeOffset? Iso8601ToDateTimeOffset(this string? iso8601String)
     {
         if (string.IsNullOrWhiteSpace(iso8601String))
             return null;
@@ -92,26 +98,26 @@ public static class MappingExtensions
     /// <summary>
     /// Safely gets enum name from int, returns value as string if not defined.
     /// </summary>
-    public static string GetEnumName<TEnum>(TEnum value)
+    public static string GetEnumName<TEnum>(this TEnum value)
         where TEnum : struct, Enum
         => Enum.GetName(typeof(TEnum), value) ?? value.ToString();
 
     /// <summary>
     /// Converts platform int to Platform enum (null-safe).
     /// </summary>
-    public static Platform IntToPlatform(int? value)
+    public static Platform IntToPlatform(this int? value)
         => IntToEnum(value, Platform.Unknown);
 
     /// <summary>
     /// Converts file format int to FileFormat enum (null-safe).
     /// </summary>
-    public static FileFormat IntToFileFormat(int? value)
+    public static FileFormat IntToFileFormat(this int? value)
         => IntToEnum(value, FileFormat.Unknown);
 
     /// <summary>
     /// Converts presentation status int to PresentationStatus enum (null-safe).
     /// </summary>
-    public static PresentationStatus IntToPresentationStatus(int? value)
+    public static PresentationStatus IntToPresentationStatus(this int? value)
         => IntToEnum(value, PresentationStatus.Unknown);
 
     /// <summary>

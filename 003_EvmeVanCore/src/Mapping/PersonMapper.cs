@@ -24,7 +24,7 @@ namespace EvmeVan.Core.Mapping
         }
 
         // Entity → DTO
-        public static PersonDto ToDto(Person entity)
+        public static PersonDto ToDto(this Person entity)
         {
             // A null entity throws at once rather than yielding a DTO with every field empty.
             if (entity == null) throw new ArgumentNullException(nameof(entity));
@@ -240,7 +240,7 @@ namespace EvmeVan.Core.Mapping
         }
 
         // Entity → DTO with minimal fields (for lists)
-        public static PersonDto ToMinimalDto(Person entity)
+        public static PersonDto ToMinimalDto(this Person entity)
         {
             // Fills only a subset of fields for list views; barcodes, codes, PIN, audit users and
             // IsDeleted stay at their DTO defaults.

@@ -15,7 +15,7 @@ namespace EvmeVan.Core.Mapping
         /// <summary>
         /// Convert Item entity to PosterDto
         /// </summary>
-        public static PosterDto ToDto(Item entity)
+        public static PosterDto ToDto(this Item entity)
         {
             // Poster rows are Item entities with EntityType Poster. Any other type is rejected
             // here rather than mapped silently.
@@ -151,7 +151,7 @@ namespace EvmeVan.Core.Mapping
         /// <summary>
         /// Convert collection of Item entities to collection of PosterDtos
         /// </summary>
-        public static IEnumerable<PosterDto> ToDto(IEnumerable<Item> entities)
+        public static IEnumerable<PosterDto> ToDto(this IEnumerable<Item> entities)
         {
             // A null input gives an empty sequence. Any non-Poster item in the collection throws
             // only when the result is enumerated.
@@ -162,7 +162,7 @@ namespace EvmeVan.Core.Mapping
         /// <summary>
         /// Convert PosterDto to Item entity
         /// </summary>
-        public static Item ToEntity(PosterDto dto, string? currentUser = null)
+        public static Item ToEntity(this PosterDto dto, string? currentUser = null)
         {
             // The timestamp is read once so the created and modified times of a new item match.
             if (dto == null) throw new ArgumentNullException(nameof(dto));
@@ -418,7 +418,7 @@ namespace EvmeVan.Core.Mapping
         /// <summary>
         /// Enrich DTO with related data (session, room, speaker names)
         /// </summary>
-        public static void EnrichWithRelatedData(PosterDto dto, 
+        public static void EnrichWithRelatedData(this PosterDto dto, 
             string? sessionTitle = null,
             string? roomName = null,
             string? speakerName = null,

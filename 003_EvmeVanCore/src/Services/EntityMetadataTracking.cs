@@ -58,7 +58,7 @@ public static class EntityMetadataTracking
 			metadata.Id,
 			metadata.EventCode,
 			operation,
-			payloadJson: JsonSerializer.Serialize(metadata),
+			snapshotJson: JsonSerializer.Serialize(metadata),
 			ct: ct);
 	}
 }

@@ -1,8 +1,6 @@
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
-using Microsoft.EntityFrameworkCore;
-using EvmeVan.Core.Serialization;
 
 namespace EvmeVan.Core.Services;
 

@@ -1,6 +1,4 @@
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using EvmeVan.Data.Data;
 
 namespace EvmeVan.Core.Services
 {

@@ -4,7 +4,7 @@ namespace EvmeVan.Core.Services;
 
 public interface IBlobStorageService
 {
-    Task<byte[]> DownloadBlobAsync(string containerName, string blobPath);
+    Task<byte[]?> DownloadBlobAsync(string containerName, string blobPath);
     Task<bool> StreamBlobAsync(string containerName, string blobPath, Stream outputStream);
     Task<BlobProperties?> GetBlobPropertiesAsync(string containerName, string blobPath);
     Task<bool> BlobExistsAsync(string containerName, string blobPath);
@@ -12,7 +12,7 @@ public interface IBlobStorageService
     /// Unlike the other members, this one takes a full blob URL rather than a container and path.
     /// </summary>
     Task<bool> DeleteBlobAsync(string blobUrl, CancellationToken cancellationToken = default);
-    string GetBlobUrl(string containerName, string blobPath);
+    string? GetBlobUrl(string containerName, string blobPath);
     /// <summary>
     /// Check this before other calls so a missing storage setup can be handled.
     /// </summary>

@@ -7,7 +7,7 @@ namespace EvmeVan.Core.Services;
 
 public interface ICloudHubClient
 {
-    Task<List<EventDto>> GetEventsAsync(string targetBaseUrl, CancellationToken cancellationToken = default);
+    Task<List<EventDto>?> GetEventsAsync(string targetBaseUrl, CancellationToken cancellationToken = default);
     /// <summary>
     /// role defaults to "Primary". Every call takes the target base URL, so one client can reach
     /// several hubs.

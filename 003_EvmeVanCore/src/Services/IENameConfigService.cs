@@ -4,7 +4,7 @@ namespace EvmeVan.Core.Services;
 
 public interface IENameConfigService
 {
-    Task<ENameConfig> GetConfigAsync(string eventCode, string roomCode, CancellationToken cancellationToken = default);
+    Task<ENameConfig?> GetConfigAsync(string eventCode, string roomCode, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// serverCode identifies the server that saved the config.

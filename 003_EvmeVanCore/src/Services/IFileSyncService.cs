@@ -15,7 +15,7 @@ public interface IFileSyncService
     /// </summary>
     Task<bool> VerifyFileIntegrityAsync(string filePath, string expectedHash, CancellationToken cancellationToken = default);
     Task<string> ComputeFileHashAsync(string filePath, CancellationToken cancellationToken = default);
-    Task<FileInfo> GetFileInfoAsync(string filePath, CancellationToken cancellationToken = default);
+    Task<FileInfo?> GetFileInfoAsync(string filePath, CancellationToken cancellationToken = default);
     Task<bool> FileExistsAsync(string filePath);
     Task<bool> DeleteFileAsync(string filePath, CancellationToken cancellationToken = default);
     /// <summary>
@@ -34,7 +34,7 @@ public interface IFileSyncService
     /// progressCallback receives a long count as the transfer advances.
     /// </summary>
     Task<bool> StreamFileAsync(string localFilePath, string remoteFilePath, Action<long>? progressCallback = null, CancellationToken cancellationToken = default);
-    Task<SyncFileReference> CreateFileReferenceAsync(string filePath, string fileType, string? propertyName = null, CancellationToken cancellationToken = default);
+    Task<SyncFileReference?> CreateFileReferenceAsync(string filePath, string fileType, string? propertyName = null, CancellationToken cancellationToken = default);
     /// <summary>
     /// A null date leaves the room's files unfiltered by date.
     /// </summary>

@@ -7,7 +7,7 @@ public interface IMappingEngine
     /// <summary>
     /// timezone is used when interpreting date and time values in the row.
     /// </summary>
-    Task<MappedRow> MapRowAsync(Dictionary<string, string> sourceRow, List<FieldMappingRule> rules, string timezone);
+    Task<MappedRow> MapRowAsync(Dictionary<string, string?> sourceRow, List<FieldMappingRule> rules, string timezone);
 
-    string EvaluateTransform(string expression, Dictionary<string, string> sourceRow);
+    string EvaluateTransform(string expression, Dictionary<string, string?> sourceRow);
 }

@@ -15,12 +15,12 @@ public interface IPersonService
     /// <summary>
     /// Get a person by ID
     /// </summary>
-    Task<PersonDto> GetByIdAsync(Guid personId, CancellationToken cancellationToken = default);
+    Task<PersonDto?> GetByIdAsync(Guid personId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Get a person by email
     /// </summary>
-    Task<PersonDto> GetByEmailAsync(string email, CancellationToken cancellationToken = default, bool includeDeleted = false);
+    Task<PersonDto?> GetByEmailAsync(string email, CancellationToken cancellationToken = default, bool includeDeleted = false);
 
     /// <summary>
     /// Get all persons
@@ -97,7 +97,7 @@ public interface IPersonService
     Task UpdateEventAssignmentsAsync(Guid personId, IEnumerable<Guid> eventIds, CancellationToken cancellationToken = default);
 
     // Barcode operations
-    Task<PersonDto> FindByBarcodeAsync(string barcode, CancellationToken cancellationToken = default);
+    Task<PersonDto?> FindByBarcodeAsync(string barcode, CancellationToken cancellationToken = default);
     /// <summary>
     /// Scoped to one event code, so the same barcode can resolve differently per event; the result
     /// type carries the match outcome rather than a bare person.
@@ -115,7 +115,7 @@ public interface IPersonService
 
     // Operator PIN: FindByOperatorPinAsync resolves a PIN to a person;
     // OperatorPinExistsAsync checks PIN uniqueness.
-    Task<PersonDto> FindByOperatorPinAsync(string pin, CancellationToken cancellationToken = default);
+    Task<PersonDto?> FindByOperatorPinAsync(string pin, CancellationToken cancellationToken = default);
     /// <summary>
     /// Pass the person's own ID as excludePersonId when editing, so their current PIN is not
     /// counted as a clash with itself.

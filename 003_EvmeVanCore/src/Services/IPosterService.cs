@@ -16,12 +16,12 @@ public interface IPosterService
     /// <summary>
     /// Get a poster by its unique identifier
     /// </summary>
-    Task<PosterDto> GetByIdAsync(Guid posterId, CancellationToken cancellationToken = default);
+    Task<PosterDto?> GetByIdAsync(Guid posterId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Get a poster by its internal code
     /// </summary>
-    Task<PosterDto> GetByInternalCodeAsync(string internalCode, CancellationToken cancellationToken = default);
+    Task<PosterDto?> GetByInternalCodeAsync(string internalCode, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Get all posters
@@ -120,7 +120,7 @@ public interface IPosterService
     /// <summary>
     /// Generate poster thumbnail/preview
     /// </summary>
-    Task<string> GenerateThumbnailAsync(Guid posterId, CancellationToken cancellationToken = default);
+    Task<string?> GenerateThumbnailAsync(Guid posterId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Extract poster file metadata
@@ -139,7 +139,7 @@ public interface IPosterService
     /// <summary>
     /// Create backup of poster file
     /// </summary>
-    Task<string> CreateBackupAsync(Guid posterId, CancellationToken cancellationToken = default);
+    Task<string?> CreateBackupAsync(Guid posterId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Restore poster from backup

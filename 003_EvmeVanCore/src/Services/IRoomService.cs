@@ -14,17 +14,17 @@ public interface IRoomService
     /// <summary>
     /// Get a room by its unique identifier
     /// </summary>
-    Task<RoomDto> GetByIdAsync(Guid roomId, CancellationToken cancellationToken = default);
+    Task<RoomDto?> GetByIdAsync(Guid roomId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Get a room by its code (e.g. "1", "2", "S1").
     /// </summary>
-    Task<RoomDto> GetByRoomCodeAsync(string roomCode, CancellationToken cancellationToken = default);
+    Task<RoomDto?> GetByRoomCodeAsync(string roomCode, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Get a room by its name
     /// </summary>
-    Task<RoomDto> GetByNameAsync(string roomName, CancellationToken cancellationToken = default);
+    Task<RoomDto?> GetByNameAsync(string roomName, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Get all rooms
@@ -104,12 +104,12 @@ public interface IRoomService
     /// <summary>
     /// Get current session in the room
     /// </summary>
-    Task<SessionDto> GetCurrentSessionAsync(Guid roomId, CancellationToken cancellationToken = default);
+    Task<SessionDto?> GetCurrentSessionAsync(Guid roomId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Get next scheduled session in the room
     /// </summary>
-    Task<SessionDto> GetNextSessionAsync(Guid roomId, CancellationToken cancellationToken = default);
+    Task<SessionDto?> GetNextSessionAsync(Guid roomId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Get utilization statistics for a room

@@ -13,7 +13,7 @@ namespace EvmeVan.Core.Services
         /// <summary>
         /// Get room state by room code.
         /// </summary>
-        Task<RoomState> GetByRoomCodeAsync(string roomCode, CancellationToken cancellationToken = default);
+        Task<RoomState?> GetByRoomCodeAsync(string roomCode, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Get or create room state for a room.

@@ -10,7 +10,7 @@ public interface ISessionService
     /// <summary>
     /// Get session by ID
     /// </summary>
-    Task<SessionDto> GetByIdAsync(Guid sessionId, CancellationToken cancellationToken = default);
+    Task<SessionDto?> GetByIdAsync(Guid sessionId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Get session by session code (unique within event)
@@ -142,7 +142,7 @@ public interface ISessionService
     /// <summary>
     /// Import sessions from external data source
     /// </summary>
-    Task<ImportResult> ImportAsync(IEnumerable<Dictionary<string, string>> sourceData, Guid eventId, CancellationToken cancellationToken = default);
+    Task<ImportResult> ImportAsync(IEnumerable<Dictionary<string, string?>> sourceData, Guid eventId, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Duplicate a session with new code

@@ -14,7 +14,7 @@ public interface ISyncHubNotifier
     /// <param name="eventCode">Event code that has new changes</param>
     /// <param name="entityType">Type of entity that changed (Session, Attendee, etc.)</param>
     /// <param name="sourceServerCode">Server that made the change</param>
-    Task NotifyChangesAvailableAsync(string eventCode, string entityType, string sourceServerCode);
+    Task NotifyChangesAvailableAsync(string? eventCode, string entityType, string? sourceServerCode = null);
 
     /// <summary>
     /// Broadcast sync-now to all connected clients (or a specific event group)

@@ -1,4 +1,3 @@
-using EvmeVan.Core.Interfaces;
 using EvmeVan.Data.Entities;
 
 namespace EvmeVan.Core.Services;
@@ -47,6 +46,6 @@ public static class ItemParticipantTracking
             link.EventCode,
             operation,
             System.Text.Json.JsonSerializer.Serialize(link),
-            cancellationToken: ct);
+            ct: ct);
     }
 }

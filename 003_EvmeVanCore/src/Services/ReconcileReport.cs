@@ -1,5 +1,3 @@
-using EvmeVan.Core.Interfaces;
-
 namespace EvmeVan.Core.Services;
 
 /// <summary>

@@ -9,5 +9,5 @@ namespace EvmeVan.Core.Services;
 public record SyncHealthFinding(
     SyncHealthKind Kind,
     string EventCode,
-    string ServerCode,
-    DateTimeOffset? LastSync);
+    string ServerCode = "",
+    DateTimeOffset? LastSync = null);

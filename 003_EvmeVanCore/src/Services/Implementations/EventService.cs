@@ -4,7 +4,6 @@ using EvmeVan.Core.Configuration;
 using EvmeVan.Core.DTOs;
 using EvmeVan.Core.Enums;
 using EvmeVan.Core.Mapping;
-using EvmeVan.Core.Services.Interfaces;
 using EvmeVan.Data.Entities;
 using EvmeVan.Data.Repositories;
 

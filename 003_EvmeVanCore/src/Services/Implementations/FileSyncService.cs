@@ -11,7 +11,7 @@ namespace EvmeVan.Core.Services.Implementations;
 /// Prepares file references and presentation file lists for sync between Captain and Head
 /// Supports embedded base64 for files up to 1MB and separate download URLs for larger files
 /// </summary>
-public class FileSyncService : EvmeVan.Core.Services.Interfaces.IFileSyncService
+public class FileSyncService : EvmeVan.Core.Services.IFileSyncService
 {
     private readonly ILogger<FileSyncService> _logger;
     private readonly string _storageBasePath;

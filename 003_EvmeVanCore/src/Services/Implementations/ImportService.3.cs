@@ -8,7 +8,6 @@ using Microsoft.Extensions.Logging;
 using EvmeVan.Core.DTOs;
 using EvmeVan.Core.DTOs.Import;
 using EvmeVan.Core.Enums;
-using EvmeVan.Core.Services.Interfaces;
 using ClosedXML.Excel;
 using CsvHelper;
 using ItemDataEntity = EvmeVan.Data.Entities.Item;

@@ -1,6 +1,5 @@
 using EvmeVan.Core.DTOs;
 using EvmeVan.Core.DTOs.Import;
-using EvmeVan.Core.Services.Interfaces;
 
 namespace EvmeVan.Core.Services.Implementations;
 

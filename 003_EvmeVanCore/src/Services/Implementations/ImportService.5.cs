@@ -2,16 +2,9 @@ using FluentValidation;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;
 using EvmeVan.Core.DTOs;
-using EvmeVan.Core.DTOs.Analytics;
-using EvmeVan.Core.DTOs.File;
 using EvmeVan.Core.DTOs.Import;
 using EvmeVan.Core.Enums;
 using EvmeVan.Data.Entities;
-using EvmeVan.Data.Repositories.Interfaces;
-using EvmeVan.Core.Services.Interfaces;
-using EvmeVan.Core.Validators.Presentation;
-using EvmeVan.Core.Services.Resources;
-using EvmeVan.Core.Services.Caching;
 
 namespace EvmeVan.Core.Services.Implementations;
 

@@ -6,9 +6,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using EvmeVan.Core.DTOs;
 using EvmeVan.Core.DTOs.Import;
-using EvmeVan.Core.Entities;
-using EvmeVan.Core.Services.Interfaces;
-using EvmeVan.Core.Utilities;
 using EvmeVan.Data.Repositories;
 
 namespace EvmeVan.Core.Services.Implementations;

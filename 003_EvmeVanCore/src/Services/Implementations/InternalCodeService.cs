@@ -4,8 +4,8 @@ using EvmeVan.Data.Repositories;
 
 namespace EvmeVan.Core.Services.Implementations;
 
-/// <inheritdoc cref="EvmeVan.Core.Services.Interfaces.IInternalCodeService" />
-public class InternalCodeService : EvmeVan.Core.Services.Interfaces.IInternalCodeService
+/// <inheritdoc cref="EvmeVan.Core.Services.IInternalCodeService" />
+public class InternalCodeService : EvmeVan.Core.Services.IInternalCodeService
 {
     private readonly IEntityMetadataRepository _metadataRepository;
     private readonly AppSettings _appSettings;

@@ -1,5 +1,3 @@
-using EvmeVan.Core.Services.Interfaces;
-
 namespace EvmeVan.Core.Services.Implementations;
 
 /// <inheritdoc cref="IKioskService" />

@@ -1,12 +1,11 @@
 using System.Globalization;
 using EvmeVan.Core.DTOs.Import;
-using EvmeVan.Core.Services.Interfaces;
 using TimeZoneConverter;
 
 namespace EvmeVan.Core.Services.Implementations;
 
-/// <inheritdoc cref="EvmeVan.Core.Services.Interfaces.IMappingEngine" />
-public class MappingEngine : EvmeVan.Core.Services.Interfaces.IMappingEngine
+/// <inheritdoc cref="EvmeVan.Core.Services.IMappingEngine" />
+public class MappingEngine : EvmeVan.Core.Services.IMappingEngine
 {
     /// <inheritdoc />
     public Task<MappedRow> MapRowAsync(

@@ -6,9 +6,7 @@ using EvmeVan.Core.Mapping;
 using EvmeVan.Core.Services.Helpers;
 using EvmeVan.Core.Enums;
 using EvmeVan.Data.Repositories;
-using EvmeVan.Data.Repositories.Dapper;
 using EvmeVan.Data.Entities;
-using EvmeVan.Data.Repositories.Dapper.Tracking;
 using System.Text.Json;
 
 namespace EvmeVan.Core.Services.Implementations;

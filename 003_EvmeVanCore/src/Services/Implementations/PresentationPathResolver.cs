@@ -1,8 +1,6 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using EvmeVan.Core.Events;
-using EvmeVan.Core.Services.Interfaces;
 using EvmeVan.Data.Entities;
 using EvmeVan.Data.Repositories;
 

@@ -2,7 +2,6 @@ using FluentValidation;
 using EvmeVan.Core.Configuration;
 using EvmeVan.Core.DTOs;
 using EvmeVan.Core.Mapping;
-using EvmeVan.Core.Services.Interfaces;
 using EvmeVan.Data.Entities;
 using EvmeVan.Data.Repositories;
 

@@ -31,7 +31,7 @@ public interface IThumbnailService
     /// <param name="sourceFilePath">Path to source file (local or network)</param>
     /// <param name="cancellationToken">Cancellation token</param>
     /// <returns>Thumbnail path or error message</returns>
-    Task<string> GenerateFolderThumbAsync(string sourceFilePath, CancellationToken cancellationToken = default);
+    Task<string?> GenerateFolderThumbAsync(string sourceFilePath, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Check if file type is supported for thumbnail generation
