@@ -144,7 +144,7 @@ namespace EvmeVan.Data.Repositories
 
             await connection.ExecuteAsync(@"
             INSERT INTO Items (
-                Id, InternalCode, EventCode, EntityType, EntityTypeName,
+                Id, InternalCode, InternalCodeStr, EventCode, EntityType, EntityTypeName,
                 ExternalId, ExternalId2, ExternalId3, ExternalId4, ExternalId5,
                 ParentId, ParentType, ParentTypeName, RoomId, SessionId, SpeakerId, ComputerName,
                 Title, StartDateTimeUnixUTC, EndDateTimeUnixUTC, TimeZone, StartDateTimeOffset, EndDateTimeOffset,
@@ -166,7 +166,7 @@ namespace EvmeVan.Data.Repositories
                 PresentationFileWebUri, ThumbnailWebUri, AbstractFileWebUri, WebLinkUri, AudioFileWebUri,
                 Deleted, CreatedAtUnixUTC, CreatedAt, CreatedBy, ModifiedAtUnixUTC, ModifiedAt, ModifiedBy, ImportedId
             ) VALUES (
-                @Id, @InternalCode, @EventCode, @EntityType, @EntityTypeName,
+                @Id, @InternalCode, @InternalCodeStr, @EventCode, @EntityType, @EntityTypeName,
                 @ExternalId, @ExternalId2, @ExternalId3, @ExternalId4, @ExternalId5,
                 @ParentId, @ParentType, @ParentTypeName, @RoomId, @SessionId, @SpeakerId, @ComputerName,
                 @Title, @StartDateTimeUnixUTC, @EndDateTimeUnixUTC, @TimeZone, @StartDateTimeOffset, @EndDateTimeOffset,
@@ -205,6 +205,7 @@ namespace EvmeVan.Data.Repositories
             var rowsAffected = await connection.ExecuteAsync(@"
             UPDATE Items SET
                 InternalCode = @InternalCode,
+                InternalCodeStr = @InternalCodeStr,
                 EventCode = @EventCode,
                 EntityType = @EntityType,
                 EntityTypeName = @EntityTypeName,

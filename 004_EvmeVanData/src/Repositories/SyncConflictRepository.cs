@@ -344,7 +344,8 @@ public class SyncConflictRepository : ISyncConflictRepository
                 Priority = @Priority,
                 ResolutionAttempts = @ResolutionAttempts,
                 SyncBatchId = @SyncBatchId,
-                Metadata = @Metadata
+                Metadata = @Metadata,
+                Severity = @Severity
             WHERE Id = @Id",
             conflict);
         return conflict;
