@@ -134,17 +134,7 @@ public enum ItemParticipantType
     /// <summary>
     /// Attendee is the default participant type used by IEventService.AddParticipantAsync.
     /// </summary>
-    Attendee = 100,
-    /// <summary>
-    /// Names the services use for existing roles: the session's moderator lines 1 to 3 and the
-    /// speaker roles of the speaker schedule.
-    /// </summary>
-    Moderator1 = Moderator,
-    Moderator2 = CoModerator,
-    ContactPerson = Facilitator,
-    SpeakerSecondary = CoSpeaker,
-    PanelSpeaker = Panelist,
-    PanelModerator = Moderator
+    Attendee = 100
 }
 
 /// <summary>
