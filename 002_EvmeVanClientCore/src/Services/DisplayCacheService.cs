@@ -110,7 +110,7 @@ public class DisplayCacheService
                     continue;
                 var target = Path.Combine(_cacheDir, key.Replace('/', Path.DirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                await using var file = File.Create(target);
+                using var file = File.Create(target);
                 await response.Content.CopyToAsync(file, ct);
                 // The media type is stored beside the image as a ".ct" file; image/jpeg is assumed
                 // when the response has none.
@@ -198,7 +198,7 @@ public class DisplayCacheService
             // The body goes to a ".tmp" file and is then moved over the target, so a failed
             // download leaves the previous copy intact.
             var temp = target + ".tmp";
-            await using (var file = File.Create(temp))
+            using (var file = File.Create(temp))
                 await response.Content.CopyToAsync(file, ct);
             File.Move(temp, target, overwrite: true);
             return true;

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Net.Http.Headers;
 using EvmeVan.Client.Core.Abstractions;
 
@@ -40,7 +41,7 @@ public class LocalFileUploadService
 
             // The source stays open until the request finishes, since the content reads it lazily
             // while sending.
-            await using var source = await _fileAccess.OpenReadAsync(localPath);
+            using var source = await _fileAccess.OpenReadAsync(localPath);
 
             using var form = new MultipartFormDataContent();
             using var content = new ProgressStreamContent(source, progress);

@@ -91,7 +91,7 @@ public class PreviewFileService
             Directory.CreateDirectory(folder);
 
             var localPath = Path.Combine(folder, fileName);
-            await using (var fileStream = File.Create(localPath))
+            using (var fileStream = File.Create(localPath))
             {
                 await response.Content.CopyToAsync(fileStream, ct);
             }

@@ -118,8 +118,8 @@ public class StationMediaCacheService
 
             string sha256;
             using (var sha = System.Security.Cryptography.SHA256.Create())
-            await using (var file = File.Create(tempPath))
-            await using (var hashing = new CryptoStream(file, sha, CryptoStreamMode.Write))
+            using (var file = File.Create(tempPath))
+            using (var hashing = new CryptoStream(file, sha, CryptoStreamMode.Write))
             {
                 await response.Content.CopyToAsync(hashing, ct);
                 // The final block must be flushed before Hash is read, otherwise it is null or

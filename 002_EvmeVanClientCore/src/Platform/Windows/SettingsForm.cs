@@ -81,12 +81,12 @@ public sealed class SettingsForm : Form
             StationMediaSlot.PreviewLogo => "Preview logo",
             StationMediaSlot.RoomBackground => "Room background",
             StationMediaSlot.RoomLogo => "Room logo",
-            StationMediaSlot.RoomWaitFile1 => "Room wait file 1 (F11)",
-            StationMediaSlot.RoomWaitFile2 => "Room wait file 2 (F12)",
+            StationMediaSlot.RoomWait1 => "Room wait file 1 (F11)",
+            StationMediaSlot.RoomWait2 => "Room wait file 2 (F12)",
             StationMediaSlot.SignageBackground => "Signage background",
             StationMediaSlot.SignageLogo => "Signage logo",
-            StationMediaSlot.SignageWaitFile1 => "Signage wait file 1 (F11)",
-            StationMediaSlot.SignageWaitFile2 => "Signage wait file 2 (F12)",
+            StationMediaSlot.SignageWait1 => "Signage wait file 1 (F11)",
+            StationMediaSlot.SignageWait2 => "Signage wait file 2 (F12)",
             _ => slot.ToString(),
         };
     }
@@ -334,6 +334,15 @@ public sealed class SettingsForm : Form
         // The General tab is selected explicitly so the tab styling and scroll position start in a
         // known state, whatever the initialisers did.
         SelectTab("General");
+    }
+
+    /// <summary>
+    /// Opens the dialog for a configuration that failed validation, listing why.
+    /// </summary>
+    public SettingsForm(ClientConfig config, string configPath, IEnumerable<string> errors)
+        : this(config, configPath)
+    {
+        _errors.Text = string.Join(Environment.NewLine, errors);
     }
 
     /// <summary>Resets the online hub field to the client's default update hub.</summary>
