@@ -1,3 +1,4 @@
+using EvmeVan.Client.Core;
 using EvmeVan.Client.Core.Configuration;
 using EvmeVan.Client.Core.Platform.Windows;
 using EvmeVan.Client.Core.Services;
@@ -104,5 +105,15 @@ public class PlannerTests
     {
         using var icon = AppIcon.Load(branch);
         Assert.NotNull(icon);
+    }
+
+    [Fact]
+    public async Task PowerPoint_controller_passes_on_when_PowerPoint_is_absent()
+    {
+        using var controller = new PowerPointComController();
+
+        Assert.True(controller.CanHandle("talk.PPTX"));
+        Assert.False(controller.CanHandle("talk.pdf") || controller.CanHandle("talk"));
+        Assert.Null(await controller.LaunchAsync("talk.pptx", LaunchMode.FullScreen));
     }
 }
