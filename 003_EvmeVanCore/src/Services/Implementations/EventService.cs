@@ -247,11 +247,11 @@ public class EventService : IEventService
                     await _serverEventAssignmentService.AssignServerToEventAsync(
                         _appSettings.ServerCode,
                         createdDto.EventCode,
-                        assignmentType: "Primary",
-                        isWriteEnabled: true,
-                        isSyncEnabled: true,
-                        isPrimary: false,
-                        assignedBy: _appSettings.ServerCode,
+                        role: "Primary",
+                        canCreate: true,
+                        canSync: true,
+                        canDelete: false,
+                        currentUser: _appSettings.ServerCode,
                         notes: null,
                         cancellationToken: cancellationToken);
                 }
@@ -275,9 +275,9 @@ public class EventService : IEventService
         {
             await _trackingWriter.RecordChangeAsync(
                 entityType: "Event", entityId: createdDto.Id, eventCode: createdDto.EventCode,
-                changeType: "Created",
-                payloadSnapshotJson: System.Text.Json.JsonSerializer.Serialize(entity),
-                cancellationToken: cancellationToken);
+                operation: "Created",
+                snapshotJson: System.Text.Json.JsonSerializer.Serialize(entity),
+                ct: cancellationToken);
         }
 
         if (_changeService != null)
@@ -319,7 +319,7 @@ public class EventService : IEventService
             throw new InvalidOperationException($"Event code '{eventDto.EventCode}' already exists.");
         }
 
-        EventMapper.UpdateEntity(existingEntity, eventDto, null, syncApply: syncApply);
+        EventMapper.UpdateEntity(existingEntity, eventDto, null, preserveTimestamp: syncApply);
         await _itemRepository.UpdateAsync(existingEntity, cancellationToken);
 
         var updatedDto = EventMapper.ToDto(existingEntity);
@@ -336,10 +336,10 @@ public class EventService : IEventService
         {
             await _trackingWriter.RecordChangeAsync(
                 entityType: "Event", entityId: updatedDto.Id, eventCode: updatedDto.EventCode,
-                changeType: "Updated",
-                payloadSnapshotJson: System.Text.Json.JsonSerializer.Serialize(existingEntity),
+                operation: "Updated",
+                snapshotJson: System.Text.Json.JsonSerializer.Serialize(existingEntity),
                 changedFieldsJson: TrackingWriter.ComputeChangedFieldsJson(oldDto, updatedDto),
-                cancellationToken: cancellationToken);
+                ct: cancellationToken);
         }
 
         if (_changeService != null)
@@ -424,9 +424,9 @@ public class EventService : IEventService
         {
             await _trackingWriter.RecordChangeAsync(
                 entityType: "Event", entityId: eventId.ToString(), eventCode: eventCode,
-                changeType: "SoftDeleted",
-                payloadSnapshotJson: System.Text.Json.JsonSerializer.Serialize(entity),
-                cancellationToken: cancellationToken);
+                operation: "SoftDeleted",
+                snapshotJson: System.Text.Json.JsonSerializer.Serialize(entity),
+                ct: cancellationToken);
         }
 
         // Deactivate all server-event assignments for this event.
@@ -492,7 +492,7 @@ public class EventService : IEventService
             child.Deleted = (int)Enums.EntityStatus.Live;
             child.ModifiedAtUnixUTC = currentTimestamp;
             await _itemRepository.UpdateAsync(child, cancellationToken);
-            await CascadeSyncTracking.RecordItemAsync(_trackingWriter, child, isDeleted: false, cancellationToken);
+            await CascadeSyncTracking.RecordItemAsync(_trackingWriter, child, deleted: false, cancellationToken);
         }
 
         // Restore links on the event itself.
@@ -510,9 +510,9 @@ public class EventService : IEventService
         {
             await _trackingWriter.RecordChangeAsync(
                 entityType: "Event", entityId: eventId.ToString(), eventCode: eventCode,
-                changeType: "Restored",
-                payloadSnapshotJson: System.Text.Json.JsonSerializer.Serialize(entity),
-                cancellationToken: cancellationToken);
+                operation: "Restored",
+                snapshotJson: System.Text.Json.JsonSerializer.Serialize(entity),
+                ct: cancellationToken);
         }
 
         // Reactivate server-event assignments that were deactivated by the
@@ -569,7 +569,7 @@ public class EventService : IEventService
                 item.Deleted = (int)Enums.EntityStatus.Deleted;
                 item.ModifiedAtUnixUTC = timestamp;
                 await _itemRepository.UpdateAsync(item, cancellationToken);
-                await CascadeSyncTracking.RecordItemAsync(_trackingWriter, item, isDeleted: true, cancellationToken);
+                await CascadeSyncTracking.RecordItemAsync(_trackingWriter, item, deleted: true, cancellationToken);
             }
         }
     }
@@ -681,9 +681,9 @@ public class EventService : IEventService
             {
                 await _trackingWriter.RecordChangeAsync(
                     entityType: "Person", entityId: person.Id, eventCode: eventCode,
-                    changeType: "SoftDeleted",
-                    payloadSnapshotJson: System.Text.Json.JsonSerializer.Serialize(person),
-                    cancellationToken: cancellationToken);
+                    operation: "SoftDeleted",
+                    snapshotJson: System.Text.Json.JsonSerializer.Serialize(person),
+                    ct: cancellationToken);
             }
             deleted++;
         }
@@ -733,9 +733,9 @@ public class EventService : IEventService
             {
                 await _trackingWriter.RecordChangeAsync(
                     entityType: "Person", entityId: person.Id, eventCode: eventCode,
-                    changeType: "Restored",
-                    payloadSnapshotJson: System.Text.Json.JsonSerializer.Serialize(person),
-                    cancellationToken: cancellationToken);
+                    operation: "Restored",
+                    snapshotJson: System.Text.Json.JsonSerializer.Serialize(person),
+                    ct: cancellationToken);
             }
             restored++;
         }
@@ -814,11 +814,11 @@ public class EventService : IEventService
         {
             await _trackingWriter.RecordChangeAsync(
                 entityType: "Event", entityId: entity.Id, eventCode: entity.EventCode,
-                changeType: "Updated",
-                payloadSnapshotJson: System.Text.Json.JsonSerializer.Serialize(entity),
+                operation: "Updated",
+                snapshotJson: System.Text.Json.JsonSerializer.Serialize(entity),
                 changedFieldsJson: System.Text.Json.JsonSerializer.Serialize(
                     new[] { new { Field = "IsActive", OldValue = "1", NewValue = "0" } }),
-                cancellationToken: cancellationToken);
+                ct: cancellationToken);
         }
 
         return true;
@@ -877,7 +877,7 @@ public class EventService : IEventService
         var fvResult = await _validator.ValidateAsync(eventDto);
         if (!fvResult.IsValid)
         {
-            return ValidationResult.Failure([.. fvResult.Errors.Select(e => e.ErrorMessage)]);
+            return ValidationResult.Failure(fvResult.Errors.Select(e => e.ErrorMessage).ToList());
         }
 
         if (!isUpdate && string.IsNullOrWhiteSpace(eventDto.Id))

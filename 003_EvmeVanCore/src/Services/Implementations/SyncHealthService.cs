@@ -35,9 +35,9 @@ public class SyncHealthService : ISyncHealthService
             // missing.
             var local = await _eventService.GetByEventCodeAsync(code, cancellationToken, true);
             if (local == null)
-                findings.Add(new SyncHealthFinding(SyncHealthKind.EventMissing, code));
+                findings.Add(new SyncHealthFinding(SyncHealthKind.SubscriptionEventMissing, code));
             else if (local.Deleted)
-                findings.Add(new SyncHealthFinding(SyncHealthKind.EventDeleted, code));
+                findings.Add(new SyncHealthFinding(SyncHealthKind.SubscriptionEventDeleted, code));
         }
 
         // Example: with StaleAfterDays 7, a run at noon UTC on day 10 flags syncs older than noon
