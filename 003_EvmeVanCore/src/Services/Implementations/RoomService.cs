@@ -1,6 +1,7 @@
 using FluentValidation;
 using EvmeVan.Core.Configuration;
 using EvmeVan.Core.DTOs;
+using EvmeVan.Core.DTOs.Import;
 using EvmeVan.Core.Mapping;
 using EvmeVan.Data.Entities;
 using EvmeVan.Data.Repositories;
@@ -69,11 +70,11 @@ namespace EvmeVan.Core.Services.Implementations
                 throw new ArgumentException("Room code cannot be empty.", nameof(roomCode));
             }
 
-            // A room matches on EventCode or Title, ignoring case. When several rooms match, the
+            // A room matches on its room code (InternalCodeStr) or Title, ignoring case. When several rooms match, the
             // first one in repository order wins.
             var rooms = await _itemRepository.GetByEntityTypeAsync(2, false, cancellationToken); // EntityType 2 = Room
             var entity = rooms.FirstOrDefault(r => 
-                r.EventCode?.Equals(roomCode, StringComparison.OrdinalIgnoreCase) == true ||
+                r.InternalCodeStr?.Equals(roomCode, StringComparison.OrdinalIgnoreCase) == true ||
                 r.Title?.Equals(roomCode, StringComparison.OrdinalIgnoreCase) == true);
 
             if (entity == null)
@@ -300,10 +301,10 @@ namespace EvmeVan.Core.Services.Implementations
                 // ServerCode to ComputerName to "Unknown" when settings are absent.
                 _ = _changeService.RecordAsync(
                     createdDto.Id, "Room", "Create",
-                    before: null,
-                    after: System.Text.Json.JsonSerializer.Serialize(createdDto),
-                    originComputer: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
-                    originSource: syncSource,
+                    oldJson: null,
+                    newJson: System.Text.Json.JsonSerializer.Serialize(createdDto),
+                    serverCode: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
+                    syncSource: syncSource,
                     cancellationToken: cancellationToken);
             }
 
@@ -312,12 +313,12 @@ namespace EvmeVan.Core.Services.Implementations
                 // The tracking write is awaited, so if it throws, the caller sees an exception
                 // even though the room is already stored.
                 await _trackingWriter.RecordChangeAsync(
-                    byEntity: "Room",
-                    byEntityId: createdDto.Id,
-                    byEventCode: createdDto.EventCode,
-                    changeType: "Created",
-                    entityAsJson: System.Text.Json.JsonSerializer.Serialize(entity),
-                    cancellationToken: cancellationToken);
+                    entityType: "Room",
+                    entityId: createdDto.Id,
+                    eventCode: createdDto.EventCode,
+                    operation: "Created",
+                    snapshotJson: System.Text.Json.JsonSerializer.Serialize(entity),
+                    ct: cancellationToken);
             }
 
             return createdDto;
@@ -381,7 +382,7 @@ namespace EvmeVan.Core.Services.Implementations
             var oldDto = RoomMapper.ToDto(existingEntity);
             // The apply flag is passed through so the mapper can treat changes applied from sync
             // differently from local edits.
-            RoomMapper.UpdateEntity(existingEntity, roomDto, apply: syncApply);
+            RoomMapper.UpdateEntity(existingEntity, roomDto, preserveTimestamp: syncApply);
             await _itemRepository.UpdateAsync(existingEntity, cancellationToken);
             var updatedDto = RoomMapper.ToDto(existingEntity);
             await EnrichRoomAsync(updatedDto, cancellationToken);
@@ -398,23 +399,23 @@ namespace EvmeVan.Core.Services.Implementations
             {
                 _ = _changeService.RecordAsync(
                     updatedDto.Id, "Room", "Update",
-                    before: System.Text.Json.JsonSerializer.Serialize(oldDto),
-                    after: System.Text.Json.JsonSerializer.Serialize(updatedDto),
-                    originComputer: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
-                    originSource: syncSource,
+                    oldJson: System.Text.Json.JsonSerializer.Serialize(oldDto),
+                    newJson: System.Text.Json.JsonSerializer.Serialize(updatedDto),
+                    serverCode: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
+                    syncSource: syncSource,
                     cancellationToken: cancellationToken);
             }
 
             if (_trackingWriter != null && !syncApply)
             {
                 await _trackingWriter.RecordChangeAsync(
-                    byEntity: "Room",
-                    byEntityId: updatedDto.Id,
-                    byEventCode: updatedDto.EventCode,
-                    changeType: "Updated",
-                    entityAsJson: System.Text.Json.JsonSerializer.Serialize(existingEntity),
+                    entityType: "Room",
+                    entityId: updatedDto.Id,
+                    eventCode: updatedDto.EventCode,
+                    operation: "Updated",
+                    snapshotJson: System.Text.Json.JsonSerializer.Serialize(existingEntity),
                     changedFieldsJson: TrackingWriter.ComputeChangedFieldsJson(oldDto, updatedDto),
-                    cancellationToken: cancellationToken);
+                    ct: cancellationToken);
             }
 
             return updatedDto;
@@ -509,22 +510,22 @@ namespace EvmeVan.Core.Services.Implementations
                 // identifies it.
                 _ = _changeService.RecordAsync(
                     roomId.ToString(), "Room", "Delete",
-                    before: null,
-                    after: null,
-                    originComputer: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
-                    originSource: syncSource,
+                    oldJson: null,
+                    newJson: null,
+                    serverCode: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
+                    syncSource: syncSource,
                     cancellationToken: cancellationToken);
             }
 
             if (_trackingWriter != null)
             {
                 await _trackingWriter.RecordChangeAsync(
-                    byEntity: "Room",
-                    byEntityId: roomId.ToString(),
-                    byEventCode: entity.EventCode,
-                    changeType: "SoftDeleted",
-                    entityAsJson: System.Text.Json.JsonSerializer.Serialize(entity),
-                    cancellationToken: cancellationToken);
+                    entityType: "Room",
+                    entityId: roomId.ToString(),
+                    eventCode: entity.EventCode,
+                    operation: "SoftDeleted",
+                    snapshotJson: System.Text.Json.JsonSerializer.Serialize(entity),
+                    ct: cancellationToken);
             }
 
             // Report completion
@@ -605,12 +606,12 @@ namespace EvmeVan.Core.Services.Implementations
             if (_trackingWriter != null)
             {
                 await _trackingWriter.RecordChangeAsync(
-                    byEntity: "Room",
-                    byEntityId: roomId.ToString(),
-                    byEventCode: entity.EventCode,
-                    changeType: "Restored",
-                    entityAsJson: System.Text.Json.JsonSerializer.Serialize(entity),
-                    cancellationToken: cancellationToken);
+                    entityType: "Room",
+                    entityId: roomId.ToString(),
+                    eventCode: entity.EventCode,
+                    operation: "Restored",
+                    snapshotJson: System.Text.Json.JsonSerializer.Serialize(entity),
+                    ct: cancellationToken);
             }
 
             // Report completion
@@ -830,16 +831,16 @@ namespace EvmeVan.Core.Services.Implementations
             if (_trackingWriter != null)
             {
                 await _trackingWriter.RecordChangeAsync(
-                    byEntity: "Room",
-                    byEntityId: entity.Id,
-                    byEventCode: entity.EventCode,
-                    changeType: "Updated",
-                    entityAsJson: System.Text.Json.JsonSerializer.Serialize(entity),
+                    entityType: "Room",
+                    entityId: entity.Id,
+                    eventCode: entity.EventCode,
+                    operation: "Updated",
+                    snapshotJson: System.Text.Json.JsonSerializer.Serialize(entity),
                     changedFieldsJson: System.Text.Json.JsonSerializer.Serialize(new[]
                     {
-                        new FieldChange("Description", null, entity.Description)
+                        new FieldChange { Field = "Description", OldValue = null, NewValue = entity.Description }
                     }),
-                    cancellationToken: cancellationToken);
+                    ct: cancellationToken);
             }
 
             var dto = RoomMapper.ToDto(entity);

@@ -84,10 +84,10 @@ public class SessionService : ISessionService
             throw new ArgumentException("Session code cannot be empty.", nameof(sessionCode));
 
         // Every non-deleted session is loaded and filtered in memory, so the cost grows with the
-        // total session count. The match is on EventCode and ignores case.
+        // total session count. The match is on the session code (InternalCodeStr) and ignores case.
         var allSessions = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Session, false, cancellationToken);
         var entity = allSessions.FirstOrDefault(s =>
-            s.EventCode?.Equals(sessionCode, StringComparison.OrdinalIgnoreCase) == true);
+            s.InternalCodeStr?.Equals(sessionCode, StringComparison.OrdinalIgnoreCase) == true);
 
         if (entity == null)
             return null;
@@ -412,7 +412,7 @@ public class SessionService : ISessionService
         {
             // Unlike the two calls above, tracking is awaited, so a tracking failure surfaces as
             // an exception after the session has already been stored.
-            await _trackingWriter.RecordChangeAsync("Session", createdDto.Id, createdDto.EventCode, "Created", JsonSerializer.Serialize(entity), cancellationToken: cancellationToken);
+            await _trackingWriter.RecordChangeAsync("Session", createdDto.Id, createdDto.EventCode, "Created", JsonSerializer.Serialize(entity), ct: cancellationToken);
         }
 
         return createdDto;
@@ -484,9 +484,9 @@ public class SessionService : ISessionService
         // afterwards, it would equal the new state.
         var oldDto = SessionMapper.ToDto(existingEntity); // Capture old state
 
-        // With syncApply, the mapper is told to force the incoming values, since the update comes
+        // With syncApply, the mapper keeps the incoming modification time, since the update comes
         // from another node.
-        SessionMapper.UpdateEntity(existingEntity, sessionDto, syncForce: syncApply);
+        SessionMapper.UpdateEntity(existingEntity, sessionDto, preserveTimestamp: syncApply);
         await _itemRepository.UpdateAsync(existingEntity, cancellationToken);
 
         var updatedDto = SessionMapper.ToDto(existingEntity);
@@ -517,7 +517,7 @@ public class SessionService : ISessionService
             // Changed fields are computed from the two DTOs, not the entities, so only properties
             // present on SessionDto appear.
             var changedFields = TrackingWriter.ComputeChangedFieldsJson(oldDto, updatedDto);
-            await _trackingWriter.RecordChangeAsync("Session", updatedDto.Id, updatedDto.EventCode, "Updated", JsonSerializer.Serialize(existingEntity), changedFields, cancellationToken: cancellationToken);
+            await _trackingWriter.RecordChangeAsync("Session", updatedDto.Id, updatedDto.EventCode, "Updated", JsonSerializer.Serialize(existingEntity), changedFields, ct: cancellationToken);
         }
 
         return updatedDto;
@@ -586,7 +586,7 @@ public class SessionService : ISessionService
 
         if (_trackingWriter != null)
         {
-            await _trackingWriter.RecordChangeAsync("Session", sessionId.ToString(), entity.EventCode, "SoftDeleted", JsonSerializer.Serialize(entity), cancellationToken: cancellationToken);
+            await _trackingWriter.RecordChangeAsync("Session", sessionId.ToString(), entity.EventCode, "SoftDeleted", JsonSerializer.Serialize(entity), ct: cancellationToken);
         }
 
         if (onProgress != null)
@@ -631,7 +631,7 @@ public class SessionService : ISessionService
         await _itemRepository.UpdateAsync(entity, cancellationToken);
 
         if (_trackingWriter != null)
-            await _trackingWriter.RecordChangeAsync("Session", sessionId.ToString(), entity.EventCode, "Restored", JsonSerializer.Serialize(entity), cancellationToken: cancellationToken);
+            await _trackingWriter.RecordChangeAsync("Session", sessionId.ToString(), entity.EventCode, "Restored", JsonSerializer.Serialize(entity), ct: cancellationToken);
 
         if (onProgress != null)
             await onProgress($"  ✓ Session '{entity.Title}' restored");
@@ -653,7 +653,7 @@ public class SessionService : ISessionService
 
         var allSessions = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Session, false, cancellationToken);
         var duplicates = allSessions.Where(s =>
-            s.EventCode?.Equals(sessionCode, StringComparison.OrdinalIgnoreCase) == true);
+            s.InternalCodeStr?.Equals(sessionCode, StringComparison.OrdinalIgnoreCase) == true);
 
         // The excluded id is compared as a string, so it must match the stored id format produced
         // by Guid.ToString().
@@ -1028,9 +1028,9 @@ public class SessionService : ISessionService
         // mapping.
         var lineMappings = new[]
         {
-            (1, (int)ItemParticipantType.Moderator1),    // Line 1 ↔ Chair role
-            (2, (int)ItemParticipantType.Moderator2),    // Line 2 ↔ Co-Chair role
-            (3, (int)ItemParticipantType.ContactPerson), // Line 3 ↔ Contact role
+            (1, (int)ItemParticipantType.Moderator),    // Line 1 ↔ Chair role
+            (2, (int)ItemParticipantType.CoModerator),    // Line 2 ↔ Co-Chair role
+            (3, (int)ItemParticipantType.Facilitator), // Line 3 ↔ Contact role
         };
 
         var results = new List<SessionModeratorDto>();
@@ -1076,7 +1076,7 @@ public class SessionService : ISessionService
 
     /// <summary>
     /// Adds a moderator to a session.
-    /// Maps LineNumber → ItemParticipantType: 1=Moderator1(5), 2=Moderator2(6), 3=ContactPerson(10).
+    /// Maps LineNumber → ItemParticipantType: 1=Moderator(5), 2=CoModerator(6), 3=Facilitator(10).
     /// </summary>
     public async Task<SessionModeratorDto> AddModeratorAsync(string sessionId, string personId, int lineNumber, int order, bool isPrimary, string? currentUser = null, CancellationToken ct = default)
     {
@@ -1086,9 +1086,9 @@ public class SessionService : ISessionService
         // Any line number outside 1 to 3 throws before anything is read or written.
         var itemParticipantType = lineNumber switch
         {
-            1 => (int)ItemParticipantType.Moderator1,    // 5
-            2 => (int)ItemParticipantType.Moderator2,    // 6
-            3 => (int)ItemParticipantType.ContactPerson, // 10
+            1 => (int)ItemParticipantType.Moderator,    // 5
+            2 => (int)ItemParticipantType.CoModerator,    // 6
+            3 => (int)ItemParticipantType.Facilitator, // 10
             _ => throw new ArgumentOutOfRangeException(nameof(lineNumber), "LineNumber must be 1, 2, or 3.")
         };
 

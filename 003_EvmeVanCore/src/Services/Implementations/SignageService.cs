@@ -82,8 +82,12 @@ public class SignageService : ISignageService
             var speakerNames = new List<string>();
             if (s.Presentations != null && s.Presentations.Any())
             {
+                // Each presentation's effective speaker is listed once, in presentation order, and
+                // blank names are dropped, as for moderators below.
                 foreach (var p in s.Presentations)
                 {
+                    if (!string.IsNullOrWhiteSpace(p.EffectiveSpeakerName) && !speakerNames.Contains(p.EffectiveSpeakerName))
+                        speakerNames.Add(p.EffectiveSpeakerName);
                 }
             }
 
