@@ -24,6 +24,7 @@ public static class EntityMetadataTracking
 	public const int QuestionRegistrationType = 32;
 	public const int QuestionDeclarationType = 33;
 	public const int QuestionAuthorisationType = 34;
+	public const int StationMediaType = 40;
 
 	// EntityMetadataType codes that carry event data and are mirrored to the local edge.
 	// Everything else stays central-only.
@@ -37,6 +38,7 @@ public static class EntityMetadataTracking
 		QuestionRegistrationType,
 		QuestionDeclarationType,
 		QuestionAuthorisationType,
+		StationMediaType,
 	];
 
 	/// <summary>True if a metadata type carries event data and should be mirrored to local.</summary>

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using EvmeVan.Core.Enums;
 using EvmeVan.Core.Models;
 using EvmeVan.Data.Entities;
 using EvmeVan.Data.Repositories;
@@ -7,7 +8,7 @@ namespace EvmeVan.Core.Services.Implementations;
 
 /// <summary>
 /// Stores a room's ENameConfig as JSON in one EntityMetadata row whose parent is the room item. The
-/// room is looked up by its Title matching the room code.
+/// room is looked up by its code (InternalCodeStr).
 /// </summary>
 public class ENameConfigService : IENameConfigService
 {
@@ -29,8 +30,8 @@ public class ENameConfigService : IENameConfigService
         CancellationToken cancellationToken = default)
     {
         var rooms = await _itemRepository.GetByEventCodeAndEntityTypeAsync(eventCode, (int)EntityType.Room);
-        // If several rooms share the same title, the first one returned wins.
-        var room = rooms.FirstOrDefault(r => r.Title == roomCode);
+        // If several rooms share the same code, the first one returned wins.
+        var room = rooms.FirstOrDefault(r => r.InternalCodeStr == roomCode);
         if (room == null)
             return null;
 
@@ -62,7 +63,7 @@ public class ENameConfigService : IENameConfigService
         string serverCode, CancellationToken cancellationToken = default)
     {
         var rooms = await _itemRepository.GetByEventCodeAndEntityTypeAsync(eventCode, (int)EntityType.Room);
-        var room = rooms.FirstOrDefault(r => r.Title == roomCode);
+        var room = rooms.FirstOrDefault(r => r.InternalCodeStr == roomCode);
         if (room == null)
             throw new InvalidOperationException($"Room with code '{roomCode}' not found in event '{eventCode}'");
 
@@ -83,8 +84,8 @@ public class ENameConfigService : IENameConfigService
             ParentEntityId = room.Id,
             ParentEntityType = (int)EntityType.Room,
             ParentEntityTypeName = EntityType.Room.ToString(),
-            EntityType = (int)EntityType.ENameConfig,
-            EntityTypeName = EntityType.ENameConfig.ToString(),
+            EntityType = (int)EntityType.Room,
+            EntityTypeName = EntityType.Room.ToString(),
             CreatedAtUnixUTC = DateTimeOffset.UtcNow.ToUnixTimeSeconds()
         };
 

@@ -298,10 +298,8 @@ public class FileSyncService : EvmeVan.Core.Services.IFileSyncService
                 try
                 {
                     var fileInfo = new System.IO.FileInfo(file);
-                    // LastAccessTime is local time but is compared with UtcNow, so the 90-day
-                    // cutoff is shifted by the machine's UTC offset. Files in use by any
-                    // subfolder, including Presentations, are candidates.
-                    if (fileInfo.LastAccessTime < DateTime.UtcNow.AddDays(-90))
+                    // Files in use by any subfolder, including Presentations, are candidates.
+                    if (fileInfo.LastAccessTimeUtc < DateTime.UtcNow.AddDays(-90))
                     {
                         File.Delete(file);
                         count++;

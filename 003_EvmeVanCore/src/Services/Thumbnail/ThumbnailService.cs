@@ -134,7 +134,7 @@ public class ThumbnailService : IThumbnailService
                 var scale = Math.Min(1.0, FolderThumbMaxDimension / (double)Math.Max(src.Width, src.Height));
                 using var small = src.Resize(
                     new SKImageInfo(Math.Max(1, (int)(src.Width * scale)), Math.Max(1, (int)(src.Height * scale))),
-                    SKFilterQuality.High);
+                    new SKSamplingOptions(SKCubicResampler.Mitchell));
 
                 if (small is null) return null;
 
@@ -194,7 +194,7 @@ public class ThumbnailService : IThumbnailService
     {
         // Docnet renders the page scaled to fit within 1920x1080, so the returned width and height
         // come from the page reader rather than from this constant.
-        using var reader = DocLib.Instance.GetDocReader(sourceFilePath, new PageDimensions(1920, 1080));
+        using var reader = DocLib.Instance.GetDocReader(sourceFilePath, new PageDimensions(1080, 1920));
 
         // Checked before GetPageReader(0), since an empty document has no page 0 to open.
         if (reader.GetPageCount() == 0) return null;
@@ -262,7 +262,7 @@ public class ThumbnailService : IThumbnailService
             // Fits inside the box without distortion, e.g. a 1920x1080 picture into Medium
             // (200x150) gives ratio 0.104, so 200x112.
             var (scaledWidth, scaledHeight) = CalculateAspectRatioDimensions(bitmap.Width, bitmap.Height, width, height);
-            using var resizedBitmap = bitmap.Resize(new SKImageInfo(scaledWidth, scaledHeight), SKFilterQuality.High);
+            using var resizedBitmap = bitmap.Resize(new SKImageInfo(scaledWidth, scaledHeight), new SKSamplingOptions(SKCubicResampler.Mitchell));
 
             if (resizedBitmap == null) return Task.FromResult(ThumbnailResult.FailureResult("Failed to resize image", size));
 
@@ -307,7 +307,7 @@ public class ThumbnailService : IThumbnailService
             var thumbnailFileName = GenerateThumbnailFileName(sourceFilePath, size);
             var outputPath = Path.Combine(outputDirectory, thumbnailFileName);
 
-            using var reader = DocLib.Instance.GetDocReader(sourceFilePath, new PageDimensions(1920, 1080));
+            using var reader = DocLib.Instance.GetDocReader(sourceFilePath, new PageDimensions(1080, 1920));
 
             if (reader.GetPageCount() == 0) return Task.FromResult(ThumbnailResult.FailureResult("PDF has no pages", size));
 
@@ -322,7 +322,7 @@ public class ThumbnailService : IThumbnailService
             System.Runtime.InteropServices.Marshal.Copy(pageBytes, 0, pixelsPtr, pageBytes.Length);
 
             var (scaledWidth, scaledHeight) = CalculateAspectRatioDimensions(pageWidth, pageHeight, width, height);
-            using var resizedBitmap = sourceBitmap.Resize(new SKImageInfo(scaledWidth, scaledHeight), SKFilterQuality.High);
+            using var resizedBitmap = sourceBitmap.Resize(new SKImageInfo(scaledWidth, scaledHeight), new SKSamplingOptions(SKCubicResampler.Mitchell));
 
             if (resizedBitmap == null) return Task.FromResult(ThumbnailResult.FailureResult("Failed to resize PDF page", size));
 
