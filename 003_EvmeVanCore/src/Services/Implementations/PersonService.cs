@@ -243,10 +243,11 @@ public class PersonService : IPersonService
                 createdDto.Id,
                 "Person",
                 "Create",
-                newValueJson: JsonSerializer.Serialize(createdDto),
-                changedByServer: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
+                oldJson: null,
+                newJson: JsonSerializer.Serialize(createdDto),
+                serverCode: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
                 syncSource: syncSource,
-                ct: cancellationToken);
+                cancellationToken: cancellationToken);
         }
 
         // Write tracking: creation
@@ -265,11 +266,10 @@ public class PersonService : IPersonService
                 entityType: "Person",
                 entityId: createdDto.Id,
                 eventCode: null,
-                operationType: "Created",
-                newValueJson: JsonSerializer.Serialize(createdPerson),
-                syncSource: null,
-                originServerCode: null,
-                originModifiedAtUnix: null,
+                operation: "Created",
+                snapshotJson: JsonSerializer.Serialize(createdPerson),
+                sourceServerCode: null,
+                originTimestamp: null,
                 ct: cancellationToken);
         }
 
@@ -313,7 +313,7 @@ public class PersonService : IPersonService
         var oldDto = PersonMapper.ToDto(existing);
         // With syncApply set, the mapper may apply incoming values differently from a local edit,
         // so the sync path depends on this flag being passed through.
-        PersonMapper.UpdateEntity(existing, personDto, syncApply: syncApply);
+        PersonMapper.UpdateEntity(existing, personDto, preserveTimestamp: syncApply);
         var updatedPerson = await _personRepository.UpdateAsync(existing, cancellationToken);
         var updatedDto = PersonMapper.ToDto(updatedPerson);
 
@@ -328,11 +328,11 @@ public class PersonService : IPersonService
                 updatedDto.Id,
                 "Person",
                 "Update",
-                oldValueJson: JsonSerializer.Serialize(oldDto),
-                newValueJson: JsonSerializer.Serialize(updatedDto),
-                changedByServer: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
+                oldJson: JsonSerializer.Serialize(oldDto),
+                newJson: JsonSerializer.Serialize(updatedDto),
+                serverCode: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
                 syncSource: syncSource,
-                ct: cancellationToken);
+                cancellationToken: cancellationToken);
         }
 
         if (_trackingRepository != null)
@@ -350,12 +350,11 @@ public class PersonService : IPersonService
                 entityType: "Person",
                 entityId: updatedDto.Id,
                 eventCode: null,
-                operationType: "Updated",
-                newValueJson: JsonSerializer.Serialize(updatedPerson),
+                operation: "Updated",
+                snapshotJson: JsonSerializer.Serialize(updatedPerson),
                 changedFieldsJson: TrackingWriter.ComputeChangedFieldsJson(oldDto, updatedDto),
-                syncSource: null,
-                originServerCode: null,
-                originModifiedAtUnix: null,
+                sourceServerCode: null,
+                originTimestamp: null,
                 ct: cancellationToken);
         }
 
@@ -396,9 +395,11 @@ public class PersonService : IPersonService
                 personId.ToString(),
                 "Person",
                 "Delete",
-                changedByServer: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
+                oldJson: null,
+                newJson: null,
+                serverCode: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
                 syncSource: syncSource,
-                ct: cancellationToken);
+                cancellationToken: cancellationToken);
         }
 
         if (result && _trackingRepository != null)
@@ -415,11 +416,10 @@ public class PersonService : IPersonService
                 entityType: "Person",
                 entityId: personId.ToString(),
                 eventCode: null,
-                operationType: "SoftDeleted",
-                newValueJson: JsonSerializer.Serialize(entity),
-                syncSource: null,
-                originServerCode: null,
-                originModifiedAtUnix: null,
+                operation: "SoftDeleted",
+                snapshotJson: JsonSerializer.Serialize(entity),
+                sourceServerCode: null,
+                originTimestamp: null,
                 ct: cancellationToken);
         }
 
@@ -471,11 +471,10 @@ public class PersonService : IPersonService
                 entityType: "Person",
                 entityId: personId.ToString(),
                 eventCode: null,
-                operationType: "Restored",
-                newValueJson: JsonSerializer.Serialize(entity),
-                syncSource: null,
-                originServerCode: null,
-                originModifiedAtUnix: null,
+                operation: "Restored",
+                snapshotJson: JsonSerializer.Serialize(entity),
+                sourceServerCode: null,
+                originTimestamp: null,
                 ct: cancellationToken);
         }
 
@@ -894,9 +893,9 @@ public class PersonService : IPersonService
         { 
             (int)ItemParticipantType.Speaker, 
             (int)ItemParticipantType.Moderator,
-            (int)ItemParticipantType.SpeakerSecondary,
-            (int)ItemParticipantType.PanelSpeaker,
-            (int)ItemParticipantType.PanelModerator
+            (int)ItemParticipantType.CoSpeaker,
+            (int)ItemParticipantType.Panelist,
+            (int)ItemParticipantType.CoModerator
         };
         // Event code match is exact and case-sensitive here, unlike the case-insensitive matching
         // used for barcodes.

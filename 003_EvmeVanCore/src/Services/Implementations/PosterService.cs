@@ -89,9 +89,9 @@ public class PosterService : IPosterService
             cancellationToken);
         
         // Every non-deleted poster is loaded and filtered in memory; the match is an exact,
-        // case-sensitive string comparison against the numeric code.
+        // case-sensitive string comparison against the code CreateAsync assigns.
         var entity = posters.FirstOrDefault(p => 
-            p.InternalCode.ToString() == internalCode);
+            p.InternalCodeStr == internalCode);
         
         if (entity == null)
         {
@@ -314,10 +314,10 @@ public class PosterService : IPosterService
         _changeService?.RecordAsync(
             entityId: createdDto.Id,
             entityType: "Poster",
-            action: "Create",
-            oldSnapshotJson: null,
-            newSnapshotJson: JsonSerializer.Serialize(createdDto),
-            deviceCode: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
+            operation: "Create",
+            oldJson: null,
+            newJson: JsonSerializer.Serialize(createdDto),
+            serverCode: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
             syncSource: syncSource,
             cancellationToken);
 
@@ -325,11 +325,11 @@ public class PosterService : IPosterService
         if (_trackingWriter != null)
         {
             await _trackingWriter.RecordChangeAsync(
-                parentEntityType: "Poster",
-                parentEntityId: createdDto.Id,
-                parentEventCode: createdDto.EventCode,
-                changeTypeName: "Created",
-                newFullSnapshotJson: JsonSerializer.Serialize(entity),
+                entityType: "Poster",
+                entityId: createdDto.Id,
+                eventCode: createdDto.EventCode,
+                operation: "Created",
+                snapshotJson: JsonSerializer.Serialize(entity),
                 ct: cancellationToken);
         }
 
@@ -388,10 +388,10 @@ public class PosterService : IPosterService
         _changeService?.RecordAsync(
             entityId: updatedDto.Id,
             entityType: "Poster",
-            action: "Update",
-            oldSnapshotJson: JsonSerializer.Serialize(oldDto),
-            newSnapshotJson: JsonSerializer.Serialize(updatedDto),
-            deviceCode: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
+            operation: "Update",
+            oldJson: JsonSerializer.Serialize(oldDto),
+            newJson: JsonSerializer.Serialize(updatedDto),
+            serverCode: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
             syncSource: syncSource,
             cancellationToken);
 
@@ -402,13 +402,12 @@ public class PosterService : IPosterService
             // Skipped on sync apply, so a change received from a peer is not written back as a new
             // local Updated row.
             await _trackingWriter.RecordChangeAsync(
-                parentEntityType: "Poster",
-                parentEntityId: updatedDto.Id,
-                parentEventCode: updatedDto.EventCode,
-                changeTypeName: "Updated",
-                newFullSnapshotJson: JsonSerializer.Serialize(existingEntity),
+                entityType: "Poster",
+                entityId: updatedDto.Id,
+                eventCode: updatedDto.EventCode,
+                operation: "Updated",
+                snapshotJson: JsonSerializer.Serialize(existingEntity),
                 changedFieldsJson: TrackingWriter.ComputeChangedFieldsJson(oldDto, updatedDto),
-                deletedParentInternalCode: null,
                 ct: cancellationToken);
         }
 
@@ -452,10 +451,10 @@ public class PosterService : IPosterService
         _changeService?.RecordAsync(
             entityId: posterId.ToString(),
             entityType: "Poster",
-            action: "Delete",
-            oldSnapshotJson: null,
-            newSnapshotJson: null,
-            deviceCode: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
+            operation: "Delete",
+            oldJson: null,
+            newJson: null,
+            serverCode: _appSettings?.ServerCode ?? _appSettings?.ComputerName ?? "Unknown",
             syncSource: syncSource,
             cancellationToken);
 
@@ -463,11 +462,11 @@ public class PosterService : IPosterService
         if (_trackingWriter != null)
         {
             await _trackingWriter.RecordChangeAsync(
-                parentEntityType: "Poster",
-                parentEntityId: posterId.ToString(),
-                parentEventCode: entity.EventCode,
-                changeTypeName: "SoftDeleted",
-                newFullSnapshotJson: JsonSerializer.Serialize(entity),
+                entityType: "Poster",
+                entityId: posterId.ToString(),
+                eventCode: entity.EventCode,
+                operation: "SoftDeleted",
+                snapshotJson: JsonSerializer.Serialize(entity),
                 ct: cancellationToken);
         }
 
@@ -512,11 +511,11 @@ public class PosterService : IPosterService
         if (_trackingWriter != null)
         {
             await _trackingWriter.RecordChangeAsync(
-                parentEntityType: "Poster",
-                parentEntityId: posterId.ToString(),
-                parentEventCode: entity.EventCode,
-                changeTypeName: "Restored",
-                newFullSnapshotJson: JsonSerializer.Serialize(entity),
+                entityType: "Poster",
+                entityId: posterId.ToString(),
+                eventCode: entity.EventCode,
+                operation: "Restored",
+                snapshotJson: JsonSerializer.Serialize(entity),
                 ct: cancellationToken);
         }
 
@@ -652,11 +651,11 @@ public class PosterService : IPosterService
         if (_trackingWriter != null)
         {
             await _trackingWriter.RecordChangeAsync(
-                parentEntityType: "Poster",
-                parentEntityId: entity.Id,
-                parentEventCode: entity.EventCode,
-                changeTypeName: "Updated",
-                newFullSnapshotJson: JsonSerializer.Serialize(entity),
+                entityType: "Poster",
+                entityId: entity.Id,
+                eventCode: entity.EventCode,
+                operation: "Updated",
+                snapshotJson: JsonSerializer.Serialize(entity),
                 changedFieldsJson: JsonSerializer.Serialize(new[] { new { FieldName = nameof(Item.StatusName), OldValue = oldStatusName, NewValue = entity.StatusName } }),
                 ct: cancellationToken);
         }
@@ -711,11 +710,11 @@ public class PosterService : IPosterService
         if (_trackingWriter != null)
         {
             await _trackingWriter.RecordChangeAsync(
-                parentEntityType: "Poster",
-                parentEntityId: entity.Id,
-                parentEventCode: entity.EventCode,
-                changeTypeName: "Updated",
-                newFullSnapshotJson: JsonSerializer.Serialize(entity),
+                entityType: "Poster",
+                entityId: entity.Id,
+                eventCode: entity.EventCode,
+                operation: "Updated",
+                snapshotJson: JsonSerializer.Serialize(entity),
                 changedFieldsJson: JsonSerializer.Serialize(new[] { new { FieldName = nameof(Item.FormatName), OldValue = (string?)null, NewValue = entity.FormatName } }),
                 ct: cancellationToken);
         }
