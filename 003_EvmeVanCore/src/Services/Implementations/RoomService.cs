@@ -70,8 +70,8 @@ namespace EvmeVan.Core.Services.Implementations
                 throw new ArgumentException("Room code cannot be empty.", nameof(roomCode));
             }
 
-            // A room matches on its room code (InternalCodeStr) or Title, ignoring case. When several rooms match, the
-            // first one in repository order wins.
+            // A room matches on its code (InternalCodeStr) or Title, ignoring case. When several
+            // rooms match, the first one in repository order wins.
             var rooms = await _itemRepository.GetByEntityTypeAsync(2, false, cancellationToken); // EntityType 2 = Room
             var entity = rooms.FirstOrDefault(r => 
                 r.InternalCodeStr?.Equals(roomCode, StringComparison.OrdinalIgnoreCase) == true ||
