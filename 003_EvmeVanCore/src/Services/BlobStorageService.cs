@@ -233,21 +233,20 @@ public class BlobStorageService : IBlobStorageService
         {
             // Parse blob URL to extract container and blob path
             // Example: https://account.blob.core.windows.net/container/path/to/blob
-            var uri = new Uri(blobUrl);
-            // Split with count 2 keeps everything after the container as the blob name. Example:
-            // "/container/path/to/blob" gives "container" and "path/to/blob".
-            var pathParts = uri.AbsolutePath.TrimStart('/').Split('/', 2);
+            // BlobUriBuilder also reads path-style URLs (http://127.0.0.1:10000/account/container/path),
+            // where the account name comes before the container.
+            var uri = new BlobUriBuilder(new Uri(blobUrl));
 
-            // A URL carrying only a container name, or an empty path, yields fewer than two parts
-            // and is rejected before any storage call.
-            if (pathParts.Length < 2)
+            // A URL carrying only a container name, or an empty path, lacks a blob name and is
+            // rejected before any storage call.
+            if (string.IsNullOrEmpty(uri.BlobContainerName) || string.IsNullOrEmpty(uri.BlobName))
             {
                 _logger.LogError("Invalid blob URL format: {BlobUrl}", blobUrl);
                 return false;
             }
 
-            var containerName = pathParts[0];
-            var blobName = pathParts[1];
+            var containerName = uri.BlobContainerName;
+            var blobName = uri.BlobName;
 
             _logger.LogInformation(
                 "Deleting blob: Container={Container}, Path={Path}",

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using EvmeVan.Core.Enums;
 using EvmeVan.Core.Services;
 using EvmeVan.Data.Entities;
 using EvmeVan.Data.Repositories;
@@ -54,7 +55,11 @@ public class OrphanCleanupService : IOrphanCleanupService
 
         // ── Load all items into memory — needed for EventCode lookups ────────────
         await Log("Loading all items...");
-        var allItems = (await _itemRepo.GetAllAsync(ct)).ToList();
+        // Deleted items are included, like deleted people below, so that links of a soft-deleted
+        // item are not treated as dangling.
+        var allItems = new List<Item>();
+        foreach (var type in Enum.GetValues<EntityType>())
+            allItems.AddRange(await _itemRepo.GetByEntityTypeAsync((int)type, true, ct));
         var itemIds = allItems.Select(i => i.Id).ToHashSet(StringComparer.OrdinalIgnoreCase);
         await Log($"  {itemIds.Count} items loaded");
 
@@ -213,11 +218,11 @@ public class OrphanCleanupService : IOrphanCleanupService
                     // recorded change carries Deleted = 1 and the new modified stamp. Skipped when
                     // no writer is supplied.
                     await _trackingWriter.RecordChangeAsync(
-                        parentEntityType: "Person",
-                        parentEntityId: person.Id,
-                        section: null,
-                        changeType: "SoftDeleted",
-                        changedData: JsonSerializer.Serialize(person),
+                        entityType: "Person",
+                        entityId: person.Id,
+                        eventCode: null,
+                        operation: "SoftDeleted",
+                        snapshotJson: JsonSerializer.Serialize(person),
                         ct: ct);
                 }
                 peopleSoftDeleted++;

@@ -71,7 +71,7 @@ public class PurgeSafetyService : IPurgeSafetyService
         {
             foreach (var id in ids)
             {
-                var person = await _personRepo.GetByIdAsync(id, ct);
+                var person = await _personRepo.GetByIdAsync(id, ct, includeDeleted: true);
                 // Ids with no matching person are skipped silently. They add nothing to the counts
                 // and appear in neither ineligibility list, so they cause no refusal.
                 if (person is null) continue;
@@ -229,7 +229,7 @@ public class PurgeSafetyService : IPurgeSafetyService
         {
             foreach (var id in ids)
             {
-                var person = await _personRepo.GetByIdAsync(id, ct);
+                var person = await _personRepo.GetByIdAsync(id, ct, includeDeleted: true);
                 // Unlike the preview, a missing person still has their links and metadata exported
                 // below.
                 if (person is not null)
@@ -261,7 +261,7 @@ public class PurgeSafetyService : IPurgeSafetyService
 
                     foreach (var pid in eventLinks.Select(l => l.ParticipantId).Distinct(StringComparer.Ordinal))
                     {
-                        var person = await _personRepo.GetByIdAsync(pid, ct);
+                        var person = await _personRepo.GetByIdAsync(pid, ct, includeDeleted: true);
                         if (person is not null)
                             people.Add(person);
                     }
