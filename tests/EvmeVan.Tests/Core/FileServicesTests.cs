@@ -129,6 +129,7 @@ public class FileServicesTests : IDisposable
         Assert.Equal(("#fff", null, "Portrait"), (config!.BgColor, config.BgImagePath, config.Orientation));
         var row = (await _metadata.GetByParentEntityIdAndTypeAsync("r1", (int)EntityMetadataType.ENameConfig)).Single();
         Assert.Equal((EntityType.Room, "L06"), ((EntityType)row.EntityType, row.ServerCode));
+        Assert.Equal("#fff", (await service.GetConfigAsync("CONF", "Hall A"))!.BgColor);
         Assert.Equal(2, (await _tracking.GetByParentEntityIdAsync(row.Id)).Count());
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.SaveConfigAsync("CONF", "R-X", new ENameConfig(), "L06"));
     }
@@ -175,6 +176,24 @@ public class FileServicesTests : IDisposable
         Assert.False(result.Success);
         Assert.Contains(error, result.ErrorMessage);
         Assert.Null(await service.GenerateFolderThumbAsync(path));
+    }
+
+    [Theory]
+    [InlineData("big.pptx", 2L * 1024 * 1024 * 1024 + 1, "File size exceeds maximum of 2GB.")]
+    [InlineData("gone.pptx", -1L, "File does not exist.")]
+    [InlineData("deck.exe", 1L, "Unsupported file format: .exe")]
+    public async Task Presentation_files_over_2GB_missing_or_of_other_types_are_refused(string name, long size, string error)
+    {
+        var codes = new InternalCodeService(_metadata, Options.Create(new AppSettings()));
+        var service = new PresentationService(_items, new PersonRepository(_db.Factory), new ItemParticipantRepository(_db.Factory),
+            new EvmeVan.Core.Validation.PresentationDtoValidator(), codes);
+        var path = Path.Combine(_root, name);
+        if (size >= 0)
+            using (var file = File.Create(path)) file.SetLength(size); // sparse, nothing is written
+
+        var result = await service.ValidateFileAsync(path);
+
+        Assert.Equal((false, error), (result.IsValid, result.Errors.Single()));
     }
 
     [Fact]

@@ -8,7 +8,7 @@ namespace EvmeVan.Core.Services.Implementations;
 
 /// <summary>
 /// Stores a room's ENameConfig as JSON in one EntityMetadata row whose parent is the room item. The
-/// room is looked up by its code (InternalCodeStr).
+/// room is looked up by its code (InternalCodeStr) or its Title, as RoomService does.
 /// </summary>
 public class ENameConfigService : IENameConfigService
 {
@@ -30,8 +30,8 @@ public class ENameConfigService : IENameConfigService
         CancellationToken cancellationToken = default)
     {
         var rooms = await _itemRepository.GetByEventCodeAndEntityTypeAsync(eventCode, (int)EntityType.Room);
-        // If several rooms share the same code, the first one returned wins.
-        var room = rooms.FirstOrDefault(r => r.InternalCodeStr == roomCode);
+        // If several rooms match, the first one returned wins.
+        var room = rooms.FirstOrDefault(r => r.InternalCodeStr == roomCode || r.Title == roomCode);
         if (room == null)
             return null;
 
@@ -63,7 +63,7 @@ public class ENameConfigService : IENameConfigService
         string serverCode, CancellationToken cancellationToken = default)
     {
         var rooms = await _itemRepository.GetByEventCodeAndEntityTypeAsync(eventCode, (int)EntityType.Room);
-        var room = rooms.FirstOrDefault(r => r.InternalCodeStr == roomCode);
+        var room = rooms.FirstOrDefault(r => r.InternalCodeStr == roomCode || r.Title == roomCode);
         if (room == null)
             throw new InvalidOperationException($"Room with code '{roomCode}' not found in event '{eventCode}'");
 
