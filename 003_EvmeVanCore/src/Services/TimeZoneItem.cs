@@ -5,4 +5,6 @@ namespace EvmeVan.Core.Services;
 /// </summary>
 public class TimeZoneItem
 {
+    public string Id { get; set; } = string.Empty;
+    public string DisplayName { get; set; } = string.Empty;
 }

@@ -8,11 +8,13 @@ namespace EvmeVan.Core.Services.Implementations;
 /// </summary>
 public class TimeZoneService : ITimeZoneService
 {
-    /// <summary>
-    /// Not supported: no caller reads the list and TimeZoneItem carries no fields yet.
-    /// </summary>
+    /// <inheritdoc />
     public List<TimeZoneItem> GetAllTimeZones() =>
-        throw new NotSupportedException("The time zone list is not available.");
+        TZConvert.KnownIanaTimeZoneNames
+            .Where(IsValidTimeZone)
+            .Order(StringComparer.Ordinal)
+            .Select(id => new TimeZoneItem { Id = id, DisplayName = GetTimeZoneDisplayName(id) })
+            .ToList();
 
     /// <inheritdoc />
     public DateTimeOffset ConvertToUtc(DateTimeOffset localTime, string ianaTimeZoneId)
