@@ -48,4 +48,9 @@ public class ParticipantColumnMapping
 /// </summary>
 public class FlatImportColumnMapping
 {
+    public string SourceColumn { get; set; } = string.Empty;
+    /// <summary>
+    /// Entity type and field joined by a dot, e.g. "Session.Title" or "Person.Email".
+    /// </summary>
+    public string TargetField { get; set; } = string.Empty;
 }

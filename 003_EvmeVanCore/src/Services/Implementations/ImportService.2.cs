@@ -415,9 +415,9 @@ public partial class ImportService : IImportService
                     Mode       = modeName,
                     Source     = source,
                     EntityType = "flat",
-                    TotalRows  = flatResult!.TotalRowsProcessed,
-                    Imported   = flatResult.SpeakersImported,
-                    Failed     = flatResult.Errors,
+                    TotalRows  = flatResult!.TotalSourceRows,
+                    Imported   = flatResult.TotalImported,
+                    Failed     = flatResult.TotalFailed,
                     DurationMs = flatResult.DurationMs,
                     DryRun     = dryRun
                 };
@@ -425,20 +425,23 @@ public partial class ImportService : IImportService
             // At most 50 error messages are kept. A non-null logLines replaces them entirely.
             var detail = result?.Errors is { Count: > 0 } errList
                 ? errList.Take(50).Select(e => e.Message).ToList()
-                : flatResult?.ErrorDetails.Take(50).ToList() ?? [];
+                : flatResult?.RowErrors.Take(50).Select(e => e.Message).ToList() ?? [];
 
             var entry = new EvmeVan.Data.Entities.EntityMetadata
             {
                 Id         = Guid.NewGuid().ToString(),
                 EventCode  = eventCode,
-                EntityType = (int)MetadataEntityType.ImportRun,
+                EntityMetadataType = (int)MetadataEntityType.ImportRun,
                 Title      = title,
                 Summary    = JsonSerializer.Serialize(summary),
                 Detail     = JsonSerializer.Serialize(logLines ?? detail),
                 ParentEntityId = eventCode,
-                ParentEntityType = "Event"
+                ParentEntityType = (int)EntityType.Event,
+                ParentEntityTypeName = "Event",
+                CreatedAtUnixUTC = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                CreatedBy  = _serverCode
             };
-            await _metadataRepository.InsertAsync(entry, ct);
+            await _metadataRepository.InsertAsync(entry);
         }
         catch { /* metadata write must never break the import response */ }
     }
@@ -612,7 +615,7 @@ public partial class ImportService : IImportService
         => format.Trim().ToUpperInvariant() switch
         {
             "XLSX"  => ParseXlsx(bytes),
-            "PASTE" => ParseFlatPaste(Encoding.UTF8.GetString(bytes)),
+            "PASTE" => ParsePaste(Encoding.UTF8.GetString(bytes)),
             _       => ParseCsv(bytes)
         };
 

@@ -159,14 +159,14 @@ public partial class ImportService : IImportService
                     entityId = await PersistPersonAsync(mapped, ct, defaultPersonRole);
                     break;
                 case "Session":
-                    entityId = await PersistSessionAsync(mapped, eventCode, ct);
+                    entityId = await ImportSessionRowAsync(mapped, eventCode, ct);
                     break;
                 case "Room":
                     entityId = await PersistRoomAsync(mapped, eventCode, ct);
                     break;
                 case "Presentation":
                 case "Poster":
-                    entityId = await PersistPresentationAsync(mapped, entityType, eventCode, ct);
+                    entityId = await ImportPresentationRowAsync(mapped, eventCode, ct, entityType);
                     break;
                 // Any other type, Event included, returns an error with no id.
                 default:
@@ -253,7 +253,7 @@ public partial class ImportService : IImportService
                     var linePosition = int.TryParse(lineRemainder, out var p) ? p : 1;
                     // IsPrimary is passed as the approval flag. The continue keeps the moderator
                     // from also being linked through the branches below.
-                    await _sessionService.AddModeratorAsync(entityId, personId, moderatorRole: linePosition, sourceSystemId: 0, isApproved: grp.First().IsPrimary, ct: ct);
+                    await _sessionService.AddModeratorAsync(entityId, personId, lineNumber: linePosition, order: 0, isPrimary: grp.First().IsPrimary, ct: ct);
                     continue;
                 }
 
@@ -267,14 +267,14 @@ public partial class ImportService : IImportService
                 {
                     if (_presentationService is null) continue;
                     if (!Enum.TryParse<ItemParticipantType>(roleName, ignoreCase: true, out var ippType)) continue;
-                    await _presentationService.AddParticipantAsync(entityGuid, personGuid, ippType, sourceSystemId: 0, ct);
+                    await _presentationService.AddParticipantAsync(entityGuid, personGuid, ippType, order: 0, ct);
                 }
                 else if (string.Equals(entityType, "Session", StringComparison.OrdinalIgnoreCase)
                          && _sessionService is not null
                          && Enum.TryParse<ItemParticipantType>(roleName, ignoreCase: true, out var sessType))
                 {
                     // Map role concept onto the session API. Moderator → AddModeratorAsync (line 1).
-                    await _sessionService.AddModeratorAsync(entityId, personId, moderatorRole: 1, sourceSystemId: 0, isApproved: grp.First().IsPrimary, ct: ct);
+                    await _sessionService.AddModeratorAsync(entityId, personId, lineNumber: 1, order: 0, isPrimary: grp.First().IsPrimary, ct: ct);
                 }
             }
             catch (Exception ex)
@@ -626,7 +626,7 @@ public partial class ImportService : IImportService
             // Serialising by runtime type includes the properties of derived types, not just
             // object's.
             var snapshotJson = JsonSerializer.Serialize(snapshot, snapshot.GetType());
-            await _trackingWriter.RecordChangeAsync(entityType, entityId, eventCode, operation, snapshotJson, sourceSystem: "import", ct: ct);
+            await _trackingWriter.RecordChangeAsync(entityType, entityId, eventCode, operation, snapshotJson, createdBy: "import", ct: ct);
         }
         catch
         {
