@@ -31,7 +31,7 @@ public partial class ImportService : IImportService
             SubTitle    = GetField(mapped, "SubTitle"),
             Description = GetField(mapped, "Description"),
             AbstractText= GetField(mapped, "AbstractText"),
-            PlatformName= entityType,
+            Type        = entityType,
             StartDateTime = startUtc,
             EndDateTime   = endUtc,
             StartDateTimeUnixUTC = startUtc.Value.ToUnixTimeSeconds(),

@@ -188,7 +188,7 @@ public partial class ImportService : IImportService
 				Title = title ?? externalId ?? "Untitled",
 				EventCode = eventCode ?? string.Empty,
 				SessionId = sessionId, // Parent session ID
-				PlatformName = entityType,
+				Type = entityType,
 				StartDateTime = startDto,
 				EndDateTime = endDto,
 				StartDateTimeUnixUTC = startLong,
