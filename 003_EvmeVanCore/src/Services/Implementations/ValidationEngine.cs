@@ -9,8 +9,7 @@ namespace EvmeVan.Core.Services.Implementations;
 /// <summary>
 /// Validates a mapped import row by building the DTO its entity type is saved as and running that
 /// type's FluentValidation validator. A start time that is blank or does not parse is taken as the
-/// Unix epoch, as the import stores it. Types without a validator (Event, or Person when no person
-/// validator is given) pass unchecked.
+/// Unix epoch, as the import stores it. Types without a validator (Event) pass unchecked.
 /// </summary>
 public class ValidationEngine : IValidationEngine
 {
@@ -18,7 +17,7 @@ public class ValidationEngine : IValidationEngine
     private readonly IValidator<RoomDto> _roomValidator;
     private readonly IValidator<PresentationDto> _presentationValidator;
     private readonly IValidator<PosterDto> _posterValidator;
-    private readonly IValidator<PersonDto>? _personValidator;
+    private readonly IValidator<PersonDto> _personValidator;
 
     public ValidationEngine(
         IValidator<SessionDto>? sessionValidator = null,
@@ -31,7 +30,7 @@ public class ValidationEngine : IValidationEngine
         _roomValidator = roomValidator ?? new RoomDtoValidator();
         _presentationValidator = presentationValidator ?? new PresentationDtoValidator();
         _posterValidator = posterValidator ?? new PosterDtoValidator();
-        _personValidator = personValidator;
+        _personValidator = personValidator ?? new PersonDtoValidator();
     }
 
     /// <inheritdoc />
@@ -66,12 +65,11 @@ public class ValidationEngine : IValidationEngine
                 Description = Get(row, "Description"), AbstractText = Get(row, "AbstractText"),
                 StartDateTime = start, EndDateTime = end
             }),
-            "Person" when _personValidator is not null => await _personValidator.ValidateAsync(new PersonDto
+            "Person" => await _personValidator.ValidateAsync(new PersonDto
             {
                 FirstName = Get(row, "FirstName"), LastName = Get(row, "LastName"), Email = Get(row, "Email") ?? string.Empty,
                 Title = Get(row, "Title"), Organisation = Get(row, "Organisation"), Country = Get(row, "Country"),
-                Mobile = Get(row, "Mobile"), ExternalId = Get(row, "ExternalId"),
-                Role = int.TryParse(Get(row, "Role"), out var role) ? role : 4
+                Mobile = Get(row, "Mobile"), ExternalId = Get(row, "ExternalId")
             }),
             _ => null
         };
