@@ -251,7 +251,7 @@ public partial class ImportService : IImportService
                 {
                     var lineRemainder = roleName.Replace("ModeratorLine", string.Empty, StringComparison.OrdinalIgnoreCase);
                     var linePosition = int.TryParse(lineRemainder, out var p) ? p : 1;
-                    // IsPrimary is passed as the approval flag. The continue keeps the moderator
+                    // The group's IsPrimary is passed on. The continue keeps the moderator
                     // from also being linked through the branches below.
                     await _sessionService.AddModeratorAsync(entityId, personId, lineNumber: linePosition, order: 0, isPrimary: grp.First().IsPrimary, ct: ct);
                     continue;
