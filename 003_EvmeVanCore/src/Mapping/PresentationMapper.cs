@@ -181,8 +181,10 @@ namespace EvmeVan.Core.Mapping
                 ExternalId3 = dto.ExternalId3,
                 ExternalId4 = dto.ExternalId4,
 
-                // Session Relationships
+                // Session Relationships: the session is also the parent, as SessionService sets both
                 SessionId = dto.SessionId,
+                ParentId = dto.SessionId,
+                ParentType = string.IsNullOrWhiteSpace(dto.SessionId) ? null : (int)EntityType.Session,
                 RoomId = dto.RoomId,
 
                 // Presentation
@@ -301,6 +303,8 @@ namespace EvmeVan.Core.Mapping
             }
 
             entity.SessionId = dto.SessionId;
+            entity.ParentId = dto.SessionId;
+            entity.ParentType = string.IsNullOrWhiteSpace(dto.SessionId) ? null : (int)EntityType.Session;
             entity.RoomId = dto.RoomId;
             entity.Title = dto.Title;
             entity.SubTitle = dto.SubTitle;

@@ -87,6 +87,8 @@ public class ScheduleEndpointTests : IClassFixture<ServerFactory>
         Assert.Equal("CONF", signage.GetProperty("eventCode").GetString());
         var session = Assert.Single(signage.GetProperty("sessions").EnumerateArray());
         Assert.Equal("Keynote", session.GetProperty("title").GetString());
+        Assert.True(session.GetProperty("isCurrent").GetBoolean());
+        Assert.Equal("Ada Lovelace", session.GetProperty("speakers").GetString());
         var byEvent = await _http.GetFromJsonAsync<JsonElement>("/api/views/signagedata?eventCode=CONF");
         Assert.Contains(byEvent.GetProperty("sessions").EnumerateArray(), x => x.GetProperty("id").GetString() == s.SessionId);
     }

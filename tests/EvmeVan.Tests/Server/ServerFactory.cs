@@ -52,7 +52,7 @@ public sealed class ServerFactory : WebApplicationFactory<Program>
             Title = "Keynote", EventCode = "CONF", RoomId = room.Id!, StartDateTime = now, EndDateTime = now.AddHours(1), IsActive = true
         });
         var presentations = Get<IPresentationService>();
-        var withFile = await presentations.CreateAsync(new PresentationDto { Title = "Opening", EventCode = "CONF", SessionId = session.Id, StartDateTime = now });
+        var withFile = await presentations.CreateAsync(new PresentationDto { Title = "Opening", EventCode = "CONF", SessionId = session.Id, StartDateTime = now, OverrideSpeakerName = "Ada Lovelace" });
         var withoutFile = await presentations.CreateAsync(new PresentationDto { Title = "Q&A", EventCode = "CONF", SessionId = session.Id, StartDateTime = now });
         var speaker = await Get<IPersonRepository>().CreateAsync(new Person { Id = Guid.NewGuid().ToString(), FirstName = "Ada", LastName = "Lovelace", Email = "ada@example.org" });
 

@@ -68,6 +68,9 @@ public class SignageService : ISignageService
         for (var i = 0; i < todaySessions.Count; i++)
         {
             var s = todaySessions[i];
+            // The session list carries neither, so both are loaded per session here.
+            s.Presentations = (await _sessionService.GetPresentationsAsync(Guid.Parse(s.Id), cancellationToken)).ToList();
+            s.Moderators = (await _sessionService.GetModeratorsAsync(s.Id, cancellationToken)).ToList();
 
             // "Current" comes from the room state's presentation id, not from the clock, so a
             // session can be current and next at once, or neither.
