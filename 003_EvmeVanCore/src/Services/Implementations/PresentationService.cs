@@ -565,46 +565,8 @@ public class PresentationService : IPresentationService
         return await ToEnrichedDtoAsync(entity, cancellationToken);
     }
 
-    public Task<FileValidationResult> ValidateFileAsync(string filePath, CancellationToken cancellationToken = default)
-    {
-        if (string.IsNullOrWhiteSpace(filePath))
-        {
-            return Task.FromResult(FileValidationResult.Failure("File path is required."));
-        }
-
-        if (!File.Exists(filePath))
-        {
-            return Task.FromResult(FileValidationResult.Failure("File does not exist."));
-        }
-
-        var fileInfo = new FileInfo(filePath);
-        var extension = fileInfo.Extension.ToLowerInvariant();
-
-        // Matching is on the extension only; the file content is not inspected.
-        FileFormat format = extension switch
-        {
-            ".pptx" => FileFormat.PowerPointPptx,
-            ".ppt" => FileFormat.PowerPointPpt,
-            ".pdf" => FileFormat.PDF,
-            ".key" => FileFormat.Keynote,
-            ".odp" => FileFormat.Other,
-            _ => FileFormat.Unknown
-        };
-
-        if (format == FileFormat.Unknown)
-        {
-            return Task.FromResult(FileValidationResult.Failure($"Unsupported file format: {extension}"));
-        }
-
-        // Check file size (max 2GB)
-        const long maxSize = 2L * 1024 * 1024 * 1024;
-        if (fileInfo.Length > maxSize)
-        {
-            return Task.FromResult(FileValidationResult.Failure("File size exceeds maximum of 2GB."));
-        }
-
-        return Task.FromResult(FileValidationResult.Success(format, fileInfo.Length));
-    }
+    public Task<FileValidationResult> ValidateFileAsync(string filePath, CancellationToken cancellationToken = default) =>
+        PresentationFileChecks.ValidateAsync(filePath);
 
     /// <summary>
     /// Thumbnails are made by the thumbnail service, not here; as for posters, null is returned.
@@ -614,45 +576,11 @@ public class PresentationService : IPresentationService
         return Task.FromResult<string?>(null);
     }
 
-    public Task<Dictionary<string, object>> ExtractMetadataAsync(string filePath, CancellationToken cancellationToken = default)
-    {
-        var metadata = new Dictionary<string, object>();
+    public Task<Dictionary<string, object>> ExtractMetadataAsync(string filePath, CancellationToken cancellationToken = default) =>
+        PresentationFileChecks.ExtractMetadataAsync(filePath);
 
-        if (!File.Exists(filePath))
-        {
-            return Task.FromResult(metadata);
-        }
-
-        var fileInfo = new FileInfo(filePath);
-        metadata["FileName"] = fileInfo.Name;
-        metadata["FileSize"] = fileInfo.Length;
-        metadata["Extension"] = fileInfo.Extension;
-        metadata["CreatedDate"] = fileInfo.CreationTimeUtc;
-        metadata["ModifiedDate"] = fileInfo.LastWriteTimeUtc;
-
-        return Task.FromResult(metadata);
-    }
-
-    public async Task<string> CalculateChecksumAsync(string filePath, string algorithm = "SHA256", CancellationToken cancellationToken = default)
-    {
-        if (!File.Exists(filePath))
-        {
-            throw new FileNotFoundException("File not found.", filePath);
-        }
-
-        using HashAlgorithm hasher = algorithm.ToUpperInvariant() switch
-        {
-            "MD5" => MD5.Create(),
-            "SHA1" => SHA1.Create(),
-            "SHA256" => SHA256.Create(),
-            "SHA512" => SHA512.Create(),
-            _ => throw new ArgumentException($"Unsupported algorithm: {algorithm}")
-        };
-
-        using var stream = File.OpenRead(filePath);
-        var hash = await hasher.ComputeHashAsync(stream, cancellationToken);
-        return Convert.ToHexString(hash).ToLowerInvariant();
-    }
+    public Task<string> CalculateChecksumAsync(string filePath, string algorithm = "SHA256", CancellationToken cancellationToken = default) =>
+        PresentationFileChecks.CalculateChecksumAsync(filePath, algorithm, cancellationToken);
 
     public async Task<string?> CreateBackupAsync(Guid presentationId, CancellationToken cancellationToken = default)
     {
