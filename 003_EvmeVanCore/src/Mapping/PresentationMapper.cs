@@ -268,7 +268,7 @@ namespace EvmeVan.Core.Mapping
                 Rating = dto.Rating,
 
                 // Operational Status
-                LastValidationAt = MappingExtensions.DateTimeOffsetToUnix(dto.LastValidationAt),
+                LastValidationAt = dto.LastValidationAt?.ToUnixTimeSeconds(),
                 LastValidationBy = dto.LastValidationBy,
 
                 // Audit Fields
@@ -388,7 +388,7 @@ namespace EvmeVan.Core.Mapping
             entity.Rating = dto.Rating;
 
             // Update operational status
-            entity.LastValidationAt = MappingExtensions.DateTimeOffsetToUnix(dto.LastValidationAt);
+            entity.LastValidationAt = dto.LastValidationAt?.ToUnixTimeSeconds();
             entity.LastValidationBy = dto.LastValidationBy;
 
             // Update audit fields

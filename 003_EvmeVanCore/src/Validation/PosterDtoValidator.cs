@@ -75,9 +75,10 @@ public class PosterDtoValidator : AbstractValidator<PosterDto>
             .NotEmpty().WithMessage("Room ID must be a valid GUID if provided.")
             .When(x => !string.IsNullOrWhiteSpace(x.RoomId));
 
-        // PresentationFileWebUri must be a valid URL if provided
+        // PresentationFileWebUri must be a valid URL, a site-relative path or a rooted local file
+        // path (what UploadFileAsync stores) if provided
         RuleFor(x => x.PresentationFileWebUri)
-            .Must(BeAValidUrl).WithMessage("Poster file web URI must be a valid URL.")
+            .Must(u => BeAValidUrl(u) || u!.StartsWith('/') || Path.IsPathRooted(u)).WithMessage("Poster file web URI must be a valid URL.")
             .When(x => !string.IsNullOrWhiteSpace(x.PresentationFileWebUri));
 
         // ThumbnailWebUri must be a valid URL if provided

@@ -97,9 +97,10 @@ public class PresentationDtoValidator : AbstractValidator<PresentationDto>
             .WithMessage(_localizer?["Validation_InvalidGuid"]?.Value.Replace("{0}", "Room ID") ?? "Room ID must be a valid GUID if provided.")
             .When(x => !string.IsNullOrWhiteSpace(x.RoomId));
 
-        // File URLs should be valid URIs if provided
+        // File URLs should be valid URIs if provided; the file itself may also be named by what the
+        // services store there: a site-relative path ("/api/preview/...") or a rooted local path.
         RuleFor(x => x.PresentationFileWebUri)
-            .Must(BeAValidUrl)
+            .Must(u => BeAValidUrl(u) || u!.StartsWith('/') || Path.IsPathRooted(u))
             .WithMessage(_localizer?["Validation_InvalidWebUri"]?.Value.Replace("{0}", "Presentation file web URI") ?? "Presentation file web URI must be a valid URL.")
             .When(x => !string.IsNullOrWhiteSpace(x.PresentationFileWebUri));
 

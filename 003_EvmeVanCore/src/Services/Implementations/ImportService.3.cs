@@ -50,7 +50,7 @@ public partial class ImportService : IImportService
     /// <summary>
     /// Tries to parse a flexible date string (ISO-8601 or common locale formats) into a UTC DateTimeOffset.
     /// </summary>
-    private static DateTimeOffset? TryParseFlexibleDate(string? raw)
+    internal static DateTimeOffset? TryParseFlexibleDate(string? raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return null;
 

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using EvmeVan.Core.DTOs;
 using EvmeVan.Core.DTOs.Import;
+using EvmeVan.Core.Enums;
 
 namespace EvmeVan.Core.Services.Implementations;
 
@@ -59,11 +60,6 @@ public partial class ImportService
             columns.Add((source, entity, field));
         }
 
-        // Speaker columns double as the participant mapping that links each row's person.
-        var speakerMappings = columns.Where(c => c.Entity == "Person")
-            .Select(c => new ParticipantColumnMapping { SourceColumn = c.Source, TargetField = c.Field, Role = "Speaker" })
-            .ToList();
-
         var roomIds = (await _roomService.GetAllIncludingDeletedAsync(ct))
             .Where(r => !string.IsNullOrWhiteSpace(r.Title))
             .GroupBy(r => r.Title!, StringComparer.OrdinalIgnoreCase)
@@ -121,15 +117,16 @@ public partial class ImportService
                 string? personId = null;
                 if (parts.TryGetValue("Person", out var personFields))
                 {
-                    var key = personFields.GetValueOrDefault("Email") ?? personFields.GetValueOrDefault("ExternalId") ?? string.Empty;
-                    if (!personIds.TryGetValue(key, out personId))
+                    // A person with neither Email nor ExternalId is upserted for its own row only.
+                    var key = personFields.GetValueOrDefault("Email") ?? personFields.GetValueOrDefault("ExternalId");
+                    if (key is null || !personIds.TryGetValue(key, out personId))
                     {
                         // A dry run only looks the person up; one that is not found would be created.
                         var tracker = ResultFor("Person");
                         personId = await UpsertPersonFlatAsync(personFields, autoCreateMissingPeople: !request.DryRun,
                             request.DryRun ? new ImportResultDto() : tracker, ct);
                         if (request.DryRun) { tracker.TotalRows++; if (personId is null) tracker.Imported++; else tracker.Skipped++; }
-                        personIds[key] = personId;
+                        if (key is not null) personIds[key] = personId;
                     }
                 }
 
@@ -162,9 +159,8 @@ public partial class ImportService
                             eventCode: request.EventCode, sessionId: sessionId, dryRun: request.DryRun, externalId: externalId, ct: ct);
                         itemIds[key] = itemId;
                     }
-                    if (!request.DryRun && personId is not null && itemId is not null)
-                        await ProcessParticipantMappingsAsync(type, itemId, raw, speakerMappings,
-                            request.EventCode, rowIndex, ResultFor(type), ct);
+                    if (!request.DryRun && Guid.TryParse(personId, out var personGuid) && Guid.TryParse(itemId, out var itemGuid))
+                        await _presentationService!.AddParticipantAsync(itemGuid, personGuid, ItemParticipantType.Speaker, order: 0, ct);
                 }
             }
             catch (Exception ex)

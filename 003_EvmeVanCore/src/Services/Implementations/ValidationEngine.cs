@@ -1,4 +1,3 @@
-using System.Globalization;
 using FluentValidation;
 using EvmeVan.Core.DTOs;
 using EvmeVan.Core.DTOs.Import;
@@ -91,7 +90,5 @@ public class ValidationEngine : IValidationEngine
     private static string? Get(MappedRow row, string field) =>
         row.Fields.TryGetValue(field, out var value) && !string.IsNullOrWhiteSpace(value) ? value : null;
 
-    private static DateTimeOffset? ParseDate(string? raw) =>
-        DateTimeOffset.TryParse(raw, CultureInfo.InvariantCulture,
-            DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out var parsed) ? parsed : null;
+    private static DateTimeOffset? ParseDate(string? raw) => ImportService.TryParseFlexibleDate(raw);
 }
