@@ -6,11 +6,11 @@ namespace EvmeVan.Core;
 public static class FileTypeCatalog
 {
     /// <summary>
-    /// Presentation decks: PowerPoint, OpenDocument and Keynote. Matching ignores case.
+    /// Presentation files: PowerPoint, OpenDocument, Keynote and PDF. Matching ignores case.
     /// </summary>
     public static IReadOnlySet<string> Presentations { get; } = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
         ".ppt", ".pptx", ".pptm", ".pot", ".potx", ".pps", ".ppsx",
-        ".odp", ".otp", ".key",
+        ".odp", ".otp", ".key", ".pdf",
     };
 }

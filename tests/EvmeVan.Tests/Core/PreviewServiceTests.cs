@@ -108,12 +108,12 @@ public class PreviewServiceTests : IDisposable
         Assert.True(File.Exists(Path.Combine(dir, "thumb.png")));
 
         var v2 = await _preview.UploadFileAsync(Guid.Parse(_pres), "CONF", "v2.pptx", second, null, "ann", _root);
-        var notes = await _preview.UploadFileAsync(Guid.Parse(_pres), "CONF", "notes.pdf", new MemoryStream([1, 2]), "application/pdf", "ann", _root);
+        var notes = await _preview.UploadFileAsync(Guid.Parse(_pres), "CONF", "notes.txt", new MemoryStream([1, 2]), "text/plain", "ann", _root);
 
         var versions = (await _preview.GetItemVersionsAsync(Guid.Parse(_pres))).ToList();
         Assert.Equal(new[] { (v2.Id, true), (notes.Id, false) }, versions.Select(v => (v.Id, v.IsCurrentVersion)).OrderBy(v => v.Item2 ? 0 : 1));
         Assert.Equal(Sha(second), Convert.ToHexString(SHA256.HashData(await File.ReadAllBytesAsync(v2.FilePath!))).ToLowerInvariant());
-        Assert.Equal(Path.Combine(dir, "notes.pdf"), notes.FilePath);
+        Assert.Equal(Path.Combine(dir, "notes.txt"), notes.FilePath);
         Assert.True(versions[0].IsPresentationType);
 
         var backup = Directory.GetFiles(Path.Combine(_root, "CONF", "backup", "presentations", Folder(_pres))).Single();
@@ -152,7 +152,7 @@ public class PreviewServiceTests : IDisposable
         Assert.Equal(Path.Combine("CONF", "presentations", Folder(_pres)), await _paths.GetCanonicalDirectoryAsync(_pres, "CONF"));
         Assert.Equal(Path.Combine("CONF", "backup", "presentations", Folder(_pres2)), await _paths.GetBackupDirectoryAsync(_pres2, "CONF"));
         Assert.Equal("2025-06-12-1030_pres.key", _paths.GetBackupFileName(_paths.GetCanonicalFileName("../x/My:Talk.KEY"), new DateTimeOffset(2025, 6, 12, 10, 30, 0, TimeSpan.Zero)));
-        Assert.Equal("a_b.pdf", _paths.GetCanonicalFileName("a|b.pdf"));
+        Assert.Equal("a_b.txt", _paths.GetCanonicalFileName("a|b.txt"));
         Assert.EndsWith("unscheduled_room_0000_0_speaker_" + "nothere", await _paths.GetCanonicalDirectoryAsync("nothere", "CONF"));
 
         var legacy = Directory.CreateDirectory(Path.Combine(_root, "legacy", "Keynote")).FullName;

@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using EvmeVan.Core.DTOs;
+using EvmeVan.Core.Enums;
 using EvmeVan.Core.Services;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -49,25 +50,28 @@ public class ScheduleEndpointTests : IClassFixture<ServerFactory>
     }
 
     [Fact]
-    public async Task Preview_upload_becomes_the_current_file_and_its_server_path()
+    public async Task Preview_upload_of_a_pdf_becomes_the_current_file_and_its_server_path()
     {
         var presentation = await _server.Get<IPresentationService>().CreateAsync(new PresentationDto { Title = "Late talk", EventCode = "CONF", StartDateTime = DateTimeOffset.UtcNow });
-        var deck = "a deck uploaded from the preview room"u8.ToArray();
+        var deck = "a PDF uploaded from the preview room"u8.ToArray();
 
-        using var upload = await _http.PostAsync($"/api/preview/upload/{presentation.Id}?eventCode=CONF", ServerFactory.Form("file", "Final.pptx", deck));
+        using var upload = await _http.PostAsync($"/api/preview/upload/{presentation.Id}?eventCode=CONF", ServerFactory.Form("file", "Final.pdf", deck));
         upload.EnsureSuccessStatusCode();
 
         using var current = await _http.GetAsync($"/api/preview/file/{presentation.Id}/current");
         Assert.Equal(deck, await current.Content.ReadAsByteArrayAsync());
-        Assert.Equal("Final.pptx", current.Content.Headers.ContentDisposition!.FileNameStar ?? current.Content.Headers.ContentDisposition.FileName);
+        Assert.Equal("Final.pdf", current.Content.Headers.ContentDisposition!.FileNameStar ?? current.Content.Headers.ContentDisposition.FileName);
         var path = (await _http.GetFromJsonAsync<JsonElement>($"/api/preview/file/{presentation.Id}/localpath")).GetProperty("path").GetString();
         Assert.Equal(deck, await File.ReadAllBytesAsync(path!));
+        Assert.Equal("pres.pdf", Path.GetFileName(path));
     }
 
     [Fact]
     public async Task Room_state_change_reaches_the_room_group_and_signage_lists_the_room_sessions()
     {
         var s = await _server.ScheduleAsync();
+        var grace = await _server.Get<IPersonService>().CreateAsync(new PersonDto { FirstName = "Grace", LastName = "Hopper", Email = "grace@example.org" });
+        await _server.Get<IPresentationService>().AddParticipantAsync(Guid.Parse(s.EmptyPresentationId), Guid.Parse(grace.Id!), ItemParticipantType.Speaker);
         var received = new TaskCompletionSource<(string Room, string Event)>();
         await using var display = new HubConnectionBuilder()
             .WithUrl(new Uri(_server.Server.BaseAddress, "hubs/room"), HttpTransportType.LongPolling,
@@ -88,7 +92,7 @@ public class ScheduleEndpointTests : IClassFixture<ServerFactory>
         var session = Assert.Single(signage.GetProperty("sessions").EnumerateArray());
         Assert.Equal("Keynote", session.GetProperty("title").GetString());
         Assert.True(session.GetProperty("isCurrent").GetBoolean());
-        Assert.Equal("Ada Lovelace", session.GetProperty("speakers").GetString());
+        Assert.Equal("Ada Lovelace, Grace Hopper", session.GetProperty("speakers").GetString());
         var byEvent = await _http.GetFromJsonAsync<JsonElement>("/api/views/signagedata?eventCode=CONF");
         Assert.Contains(byEvent.GetProperty("sessions").EnumerateArray(), x => x.GetProperty("id").GetString() == s.SessionId);
     }

@@ -6,19 +6,22 @@ namespace EvmeVan.Core.Services.Implementations;
 
 /// <summary>
 /// Assembles the "what's on now / what's next" view for a room's signage device.
-/// Composition-only: reuses ISessionService, IRoomService and IRoomStateService.
+/// Composition-only: reuses ISessionService, IRoomService, IRoomStateService and IPresentationService.
 /// </summary>
 public class SignageService : ISignageService
 {
     private readonly ISessionService _sessionService;
     private readonly IRoomStateService _roomStateService;
     private readonly IRoomService _roomService;
+    private readonly IPresentationService _presentationService;
 
-    public SignageService(ISessionService sessionService, IRoomStateService roomStateService, IRoomService roomService)
+    public SignageService(ISessionService sessionService, IRoomStateService roomStateService, IRoomService roomService,
+        IPresentationService presentationService)
     {
         _sessionService = sessionService ?? throw new ArgumentNullException(nameof(sessionService));
         _roomStateService = roomStateService ?? throw new ArgumentNullException(nameof(roomStateService));
         _roomService = roomService ?? throw new ArgumentNullException(nameof(roomService));
+        _presentationService = presentationService ?? throw new ArgumentNullException(nameof(presentationService));
     }
 
     public async Task<List<SessionSignageDto>> GetTodaySessionsAsync(string roomCode, string eventCode, CancellationToken cancellationToken = default)
@@ -68,8 +71,9 @@ public class SignageService : ISignageService
         for (var i = 0; i < todaySessions.Count; i++)
         {
             var s = todaySessions[i];
-            // The session list carries neither, so both are loaded per session here.
-            s.Presentations = (await _sessionService.GetPresentationsAsync(Guid.Parse(s.Id), cancellationToken)).ToList();
+            // The session list carries neither, so both are loaded per session here; presentations
+            // as the room data loads them, with their speakers' names.
+            s.Presentations = (await _presentationService.GetBySessionAsync(Guid.Parse(s.Id), cancellationToken)).ToList();
             s.Moderators = (await _sessionService.GetModeratorsAsync(s.Id, cancellationToken)).ToList();
 
             // "Current" comes from the room state's presentation id, not from the clock, so a
