@@ -76,7 +76,7 @@ public class PosterDtoValidator : AbstractValidator<PosterDto>
             .When(x => !string.IsNullOrWhiteSpace(x.RoomId));
 
         // PresentationFileWebUri must be a valid URL, a site-relative path or a rooted local file
-        // path (what UploadFileAsync stores) if provided
+        // path (what ProcessFileUploadAsync stores) if provided
         RuleFor(x => x.PresentationFileWebUri)
             .Must(u => BeAValidUrl(u) || u!.StartsWith('/') || Path.IsPathRooted(u)).WithMessage("Poster file web URI must be a valid URL.")
             .When(x => !string.IsNullOrWhiteSpace(x.PresentationFileWebUri));
