@@ -36,8 +36,8 @@ public class ValidationEngine : IValidationEngine
     public async Task<List<ImportRowError>> ValidateRowAsync(string entityType, MappedRow row, string eventCode)
     {
         var rowEventCode = Get(row, "EventCode") ?? eventCode;
-        var start = ParseDate(Get(row, "StartDateTime")) ?? DateTimeOffset.UnixEpoch;
-        var end = ParseDate(Get(row, "EndDateTime"));
+        var start = ImportService.TryParseFlexibleDate(Get(row, "StartDateTime")) ?? DateTimeOffset.UnixEpoch;
+        var end = ImportService.TryParseFlexibleDate(Get(row, "EndDateTime"));
 
         FluentValidation.Results.ValidationResult? result = entityType.Trim() switch
         {
@@ -89,6 +89,4 @@ public class ValidationEngine : IValidationEngine
 
     private static string? Get(MappedRow row, string field) =>
         row.Fields.TryGetValue(field, out var value) && !string.IsNullOrWhiteSpace(value) ? value : null;
-
-    private static DateTimeOffset? ParseDate(string? raw) => ImportService.TryParseFlexibleDate(raw);
 }
