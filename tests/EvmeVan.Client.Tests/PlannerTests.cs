@@ -75,10 +75,11 @@ public class PlannerTests
     [InlineData("//server/share", typeof(UnauthorizedAccessException))]
     [InlineData("relative/dir", typeof(UnauthorizedAccessException))]
     [InlineData("..", typeof(UnauthorizedAccessException))]
+    [InlineData("-sibling", typeof(UnauthorizedAccessException))]
     public void File_path_guard_refuses_other_paths(string relative, Type expected)
     {
         using var dir = new TempDir();
-        var candidate = relative == ".." ? Path.Combine(dir.Path, "..", "etc") : relative;
+        var candidate = relative == ".." ? Path.Combine(dir.Path, "..", "etc") : relative == "-sibling" ? dir.Path + relative : relative;
 
         Assert.IsType(expected, Record.Exception(() => FilePathGuard.Validate(candidate, new[] { dir.Path })));
     }

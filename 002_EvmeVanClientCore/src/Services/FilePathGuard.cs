@@ -26,9 +26,11 @@ public static class FilePathGuard
         foreach (var root in allowedRoots)
         {
             var rootFull = Path.GetFullPath(root);
-            // This is a plain prefix test without a separator check, so root "D:\\Data" also
-            // admits "D:\\Database".
-            if (full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
+            // The prefix test requires a separator after the root, so root "D:\\Data" does not
+            // admit "D:\\Database".
+            var rootWithSep = rootFull.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            if (full.Equals(rootFull, StringComparison.OrdinalIgnoreCase) ||
+                full.StartsWith(rootWithSep, StringComparison.OrdinalIgnoreCase))
                 return full;
         }
 
