@@ -83,7 +83,13 @@ public class PreviewFileService
                               ?? response.Content.Headers.ContentDisposition?.FileName;
             var fileName = SanitizeFileName(rawFileName, presentationId);
 
-            var folder = Path.Combine(_cacheDirectory, "preview", presentationId);
+            var previewRoot = Path.GetFullPath(Path.Combine(_cacheDirectory, "preview"));
+            var folder = Path.GetFullPath(Path.Combine(previewRoot, presentationId));
+            if (!folder.StartsWith(previewRoot + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+            {
+                Console.WriteLine($"PreviewFileService: presentation id {presentationId} does not map inside the cache folder");
+                return null;
+            }
             // The folder is wiped first so only the current file remains for this presentation.
             // Any copy still open elsewhere makes the delete throw, and the method returns null.
             if (Directory.Exists(folder))
