@@ -86,11 +86,11 @@ public static class ServerEventAssignmentMapper
             CanSyncEntities = dto.CanSyncEntities,
             CanDeleteEntities = dto.CanDeleteEntities,
 
-            AssignedAt = dto.AssignedAt.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+            AssignedAt = dto.AssignedAt.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
             AssignedBy = dto.AssignedBy ?? currentUser,
-            UnassignedAt = dto.UnassignedAt?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+            UnassignedAt = dto.UnassignedAt?.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
             UnassignedBy = dto.UnassignedBy,
-            LastSyncDateTime = dto.LastSyncDateTime?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
+            LastSyncDateTime = dto.LastSyncDateTime?.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ"),
             LastSyncDirection = dto.LastSyncDirection,
             SyncStatus = dto.SyncStatus,
 
@@ -129,13 +129,13 @@ public static class ServerEventAssignmentMapper
         entity.CanCreateEntities = dto.CanCreateEntities;
         entity.CanSyncEntities = dto.CanSyncEntities;
         entity.CanDeleteEntities = dto.CanDeleteEntities;
-        entity.AssignedAt = dto.AssignedAt.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        entity.AssignedAt = dto.AssignedAt.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
         // Unlike ToEntity, there is no fallback to currentUser here, so a null AssignedBy in the
         // DTO clears the stored value.
         entity.AssignedBy = dto.AssignedBy;
-        entity.UnassignedAt = dto.UnassignedAt?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        entity.UnassignedAt = dto.UnassignedAt?.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
         entity.UnassignedBy = dto.UnassignedBy;
-        entity.LastSyncDateTime = dto.LastSyncDateTime?.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
+        entity.LastSyncDateTime = dto.LastSyncDateTime?.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
         entity.LastSyncDirection = dto.LastSyncDirection;
         entity.SyncStatus = dto.SyncStatus;
         entity.Notes = dto.Notes;
