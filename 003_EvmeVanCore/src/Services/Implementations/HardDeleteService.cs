@@ -101,47 +101,57 @@ public class HardDeleteService : IHardDeleteService
         if (onProgress != null)
             await onProgress($"  Backup written: {backupPath}");
 
-        foreach (var id in idList)
+        try
         {
-            // Cancellation is checked only between ids. A cascade that has started for one id runs
-            // to its end, and ids already processed stay deleted.
-            ct.ThrowIfCancellationRequested();
-
-            switch (entityType)
+            foreach (var id in idList)
             {
-                case EntityType.Event:
-                    await CascadeDeleteEventAsync(id, onProgress, counts, ct);
-                    break;
-                case EntityType.Room:
-                    await CascadeDeleteRoomAsync(id, onProgress, counts, ct);
-                    break;
-                case EntityType.Session:
-                    await CascadeDeleteSessionAsync(id, onProgress, counts, ct);
-                    break;
-                case EntityType.Presentation:
-                case EntityType.Poster:
-                    // The title is read before the delete so the progress message can still name
-                    // the item afterwards. A missing row falls back to the id.
-                    var item = await _itemRepo.GetByIdAsync(id, ct, true);
-                    var itemTitle = item?.Title ?? id;
-                    var typeLabel = entityType == EntityType.Poster ? "Poster" : "Presentation";
-                    if (onProgress != null)
-                        await onProgress($"{typeLabel} '{itemTitle}': deleting links, tracking, metadata...");
-                    await CascadeDeleteItemAsync(id, counts, ct);
-                    // Posters are counted under Presentations, and the summary labels that total
-                    // "presentation/poster(s)".
-                    counts.Presentations++;
-                    if (onProgress != null)
-                        await onProgress($"  ✓ {typeLabel} '{itemTitle}' hard deleted");
-                    break;
-                case EntityType.Person:
-                    await CascadeDeletePersonAsync(id, onProgress, counts, ct);
-                    break;
-            }
+                // Cancellation is checked only between ids. A cascade that has started for one id runs
+                // to its end, and ids already processed stay deleted.
+                ct.ThrowIfCancellationRequested();
 
-            // This counts ids processed, not rows removed, and includes ids that matched nothing.
-            // The returned value and the audit condition both use it.
-            count++;
+                switch (entityType)
+                {
+                    case EntityType.Event:
+                        await CascadeDeleteEventAsync(id, onProgress, counts, ct);
+                        break;
+                    case EntityType.Room:
+                        await CascadeDeleteRoomAsync(id, onProgress, counts, ct);
+                        break;
+                    case EntityType.Session:
+                        await CascadeDeleteSessionAsync(id, onProgress, counts, ct);
+                        break;
+                    case EntityType.Presentation:
+                    case EntityType.Poster:
+                        // The title is read before the delete so the progress message can still name
+                        // the item afterwards. A missing row falls back to the id.
+                        var item = await _itemRepo.GetByIdAsync(id, ct, true);
+                        var itemTitle = item?.Title ?? id;
+                        var typeLabel = entityType == EntityType.Poster ? "Poster" : "Presentation";
+                        if (onProgress != null)
+                            await onProgress($"{typeLabel} '{itemTitle}': deleting links, tracking, metadata...");
+                        await CascadeDeleteItemAsync(id, counts, ct);
+                        // Posters are counted under Presentations, and the summary labels that total
+                        // "presentation/poster(s)".
+                        counts.Presentations++;
+                        if (onProgress != null)
+                            await onProgress($"  ✓ {typeLabel} '{itemTitle}' hard deleted");
+                        break;
+                    case EntityType.Person:
+                        await CascadeDeletePersonAsync(id, onProgress, counts, ct);
+                        break;
+                }
+
+                // This counts ids processed, not rows removed, and includes ids that matched nothing.
+                // The returned value and the audit condition both use it.
+                count++;
+            }
+        }
+        catch
+        {
+            // Ids already processed stay deleted, so the run is still audited before rethrowing.
+            if (count > 0)
+                await _purgeSafety.RecordAuditAsync(entityType, idList, blastRadius, confirmation, backupPath, CancellationToken.None);
+            throw;
         }
 
         // End-of-batch summary — covers every cascaded row, not just the directly selected ids.
