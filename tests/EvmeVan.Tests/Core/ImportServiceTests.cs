@@ -356,9 +356,9 @@ public class ImportServiceTests : IDisposable
 
         await People("CONF", ImportConflictStrategy.UpdateAddRemoveMissing, true, "Cy,Ma,cy@x.org,,");
         Assert.Equal(2, (await LiveEventLinkEmails()).Count);
-        await People("CONF", ImportConflictStrategy.UpdateAddRemoveMissing, false, "Cy,Ma,cy@x.org,,");
+        await People("CONF", ImportConflictStrategy.UpdateAddRemoveMissing, false, "Ann,Lee,ann@x.org,,", "Cy,Ma,cy@x.org,,");
 
-        Assert.Equal(["cy@x.org"], await LiveEventLinkEmails());
+        Assert.Equal(["ann@x.org", "cy@x.org"], await LiveEventLinkEmails());
         Assert.NotNull(await _people.GetByEmailAsync("ann@x.org"));
     }
 

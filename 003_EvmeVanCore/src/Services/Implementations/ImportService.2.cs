@@ -182,6 +182,11 @@ public partial class ImportService : IImportService
                     dupError.RowIndex = rowIndex;
                     result.Errors.Add(dupError);
                 }
+                // A person skipped as already on file is still listed in it, so the missing-person
+                // cleanup keeps its links.
+                if (string.Equals(request.EntityType, "Person", StringComparison.OrdinalIgnoreCase)
+                    && await _personService.GetByEmailAsync(mapped.Fields["Email"]!, ct, includeDeleted: true) is { } listed)
+                    importedPersonIds.Add(listed.Id);
                 continue;
             }
 
@@ -272,8 +277,8 @@ public partial class ImportService : IImportService
                     request.ParticipantMappings, request.EventCode, rowIndex,
                     result, ct);
 
-            // Only persons that were written in this run are recorded. The missing-person cleanup
-            // after the loop uses this set.
+            // Persons written in this run are recorded, as are those skipped as duplicates above.
+            // The missing-person cleanup after the loop uses this set.
             if (string.Equals(request.EntityType, "Person", StringComparison.OrdinalIgnoreCase)
                 && entityId != null)
                 importedPersonIds.Add(entityId);
@@ -284,11 +289,12 @@ public partial class ImportService : IImportService
             && !request.DryRun
             && string.Equals(request.EntityType, "Person", StringComparison.OrdinalIgnoreCase)
             && _itemParticipantRepository != null
-            && !string.IsNullOrWhiteSpace(request.EventCode))
+            && !string.IsNullOrWhiteSpace(request.EventCode)
+            && result.Failed == 0)
         {
             // Every live or soft-deleted link under the event code is a candidate, whatever item
-            // it belongs to. Only ids written in this run count as present, so a person whose row
-            // was skipped as a duplicate or failed has its link removed too.
+            // it belongs to. Ids written or skipped as duplicates in this run count as present; a
+            // failed row's person is unknown, so this step runs only when no row failed.
             var existing = (await _itemParticipantRepository.GetByEventCodeAsync(request.EventCode)).ToList();
             var absentLinks = existing
                 .Where(l => !string.IsNullOrEmpty(l.ParticipantId)
