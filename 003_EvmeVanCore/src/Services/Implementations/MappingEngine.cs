@@ -38,10 +38,10 @@ public class MappingEngine : EvmeVan.Core.Services.IMappingEngine
                     value = FindField(sourceRow, rule.SourceField);
                 }
             }
-            // Only overwrite if value is non-null OR the field doesn't yet exist
+            // Only overwrite if value is non-empty OR the field doesn't yet exist
             // in result.Fields. Stops a failed lookup() from stomping a field
             // resolved by a prior rule.
-            if (value is not null || !result.Fields.ContainsKey(rule.TargetField))
+            if (!string.IsNullOrEmpty(value) || !result.Fields.ContainsKey(rule.TargetField))
                 result.Fields[rule.TargetField] = value;
         }
 
@@ -201,18 +201,20 @@ public class MappingEngine : EvmeVan.Core.Services.IMappingEngine
                               "yyyy-MM-ddTHH:mm:ss", "yyyy-MM-ddTHH:mm:ssZ" };
 
         if (!DateTime.TryParseExact(fieldValue, formats, CultureInfo.InvariantCulture,
-                DateTimeStyles.None, out var dt))
+                DateTimeStyles.AdjustToUniversal, out var dt))
         {
             // Anything matching no listed format still gets a general invariant-culture parse
             // before giving up.
-            if (!DateTime.TryParse(fieldValue, CultureInfo.InvariantCulture, DateTimeStyles.None, out dt))
+            if (!DateTime.TryParse(fieldValue, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal, out dt))
                 return string.Empty;
         }
 
-        // The parsed time is treated as local wall time in the zone, then shifted to UTC; for
-        // example 10:00 in a UTC+2 zone becomes 08:00Z.
-        var utc = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(dt, DateTimeKind.Unspecified), tzInfo);
-        return utc.ToString("yyyy-MM-ddTHH:mm:ssZ");
+        // A parsed time without a zone marker is treated as local wall time in the zone, then
+        // shifted to UTC; for example 10:00 in a UTC+2 zone becomes 08:00Z.
+        var utc = dt.Kind == DateTimeKind.Utc
+            ? dt
+            : TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(dt, DateTimeKind.Unspecified), tzInfo);
+        return utc.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
     }
 
     // ── Helpers ───────────────────────────────────────────────────────────
