@@ -222,21 +222,30 @@ public class PreviewService : IPreviewService
         // Stream to disk while hashing.
         long fileSize;
         string sha256;
-        using (var fs = File.Create(filePath))
-        using (var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
+        try
         {
-            var buffer = new byte[81920];
-            int read;
-            while ((read = await fileStream.ReadAsync(buffer, cancellationToken)) > 0)
+            using (var fs = File.Create(filePath))
+            using (var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
             {
-                hasher.AppendData(buffer, 0, read);
-                await fs.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                var buffer = new byte[81920];
+                int read;
+                while ((read = await fileStream.ReadAsync(buffer, cancellationToken)) > 0)
+                {
+                    hasher.AppendData(buffer, 0, read);
+                    await fs.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                }
+                // Read after the copy loop, fs.Length is the number of bytes written, which equals the
+                // sum of all chunks appended to the hash, so size and hash describe the same content.
+                fileSize = fs.Length;
+                // Lower-case hex of the 32-byte digest, i.e. 64 characters.
+                sha256 = Convert.ToHexString(hasher.GetHashAndReset()).ToLowerInvariant();
             }
-            // Read after the copy loop, fs.Length is the number of bytes written, which equals the
-            // sum of all chunks appended to the hash, so size and hash describe the same content.
-            fileSize = fs.Length;
-            // Lower-case hex of the 32-byte digest, i.e. 64 characters.
-            sha256 = Convert.ToHexString(hasher.GetHashAndReset()).ToLowerInvariant();
+        }
+        catch
+        {
+            // Don't leave a partial file on disk that no ItemVersion row points to.
+            try { File.Delete(filePath); } catch { /* best-effort cleanup */ }
+            throw;
         }
 
         // VersionNumber is always 0; creation order is the identifier.
