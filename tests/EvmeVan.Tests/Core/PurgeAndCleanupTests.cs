@@ -144,6 +144,16 @@ public class PurgeAndCleanupTests : IDisposable
         Assert.Equal("sp1", backup.GetProperty("people")[0].GetProperty("Id").GetString());
         Assert.Equal("l1", backup.GetProperty("itemParticipants")[0].GetProperty("Id").GetString());
         Assert.Equal(1, backup.GetProperty("entityMetadata").GetArrayLength());
+
+        // A second purge within the same second keeps the first one's backup, and one cancelled
+        // after its first person is still audited, as that person is gone.
+        await Person("sp2");
+        await Person("sp3");
+        using var cancel = new CancellationTokenSource();
+        await Assert.ThrowsAsync<OperationCanceledException>(() => _hardDelete.HardDeleteBatchAsync(EntityType.Person, new[] { "sp2", "sp3" },
+            new PurgeConfirmation("purge", "admin"), m => { if (m.StartsWith("  ✓")) cancel.Cancel(); return Task.CompletedTask; }, cancel.Token));
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(_db.Folder, "purge-backups")).Length);
+        Assert.Equal(2, (await _audits.GetRecentAsync()).Count());
     }
 
     [Theory]

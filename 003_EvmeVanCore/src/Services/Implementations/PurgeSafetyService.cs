@@ -284,9 +284,9 @@ public class PurgeSafetyService : IPurgeSafetyService
 
         var dir = Path.Combine(_fileSettings.BasePath, "purge-backups");
         Directory.CreateDirectory(dir);
-        // The file name has one-second resolution and includes the entity type.
+        // The file name has one-second resolution, includes the entity type and ends with a unique suffix.
         var stamp = DateTimeOffset.UtcNow.ToString("yyyyMMdd-HHmmss");
-        var path = Path.Combine(dir, $"purge-{entityType}-{stamp}.json");
+        var path = Path.Combine(dir, $"purge-{entityType}-{stamp}-{Guid.NewGuid():N}.json");
         await File.WriteAllTextAsync(path, JsonSerializer.Serialize(backup, JsonOpts), ct);
 
         // These counts are taken before duplicates are removed, so they can exceed what the
