@@ -173,25 +173,26 @@ public class EntityMetadataRepository : IEntityMetadataRepository
 
         int counter;
 
-        // A row with Counter 0 or less counts as missing, so a fresh row is inserted and 1 is
-        // returned. A soft-deleted counter row is also skipped, so a new one starts again at 1.
-        if (existing.Id != null && existing.Counter > 0)
+        // A row with Counter 0 or less is reused and restarts at 1. A soft-deleted counter row is
+        // skipped, so a new one starts again at 1.
+        if (existing.Id != null)
         {
-            // The returned value is computed from the read, while the UPDATE increments in SQL;
-            // both agree only because they run inside the same transaction.
-            counter = existing.Counter + 1;
+            // The value is computed from the read and written back by the UPDATE inside the same
+            // transaction.
+            counter = Math.Max(existing.Counter, 0) + 1;
 
             // Update existing record
             var now = DateTimeOffset.UtcNow;
             await connection.ExecuteAsync(@"
                 UPDATE EntityMetadata
-                SET Counter = Counter + 1,
+                SET Counter = @Counter,
                     ModifiedAtUnixUTC = @ModifiedAtUnixUTC,
                     ModifiedAt = @ModifiedAt
                 WHERE Id = @Id",
                 new
                 {
                     Id = existing.Id,
+                    Counter = counter,
                     ModifiedAtUnixUTC = now.ToUnixTimeSeconds(),
                     ModifiedAt = now.UtcDateTime.ToString("o")
                 },
