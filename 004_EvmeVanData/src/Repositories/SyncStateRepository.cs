@@ -301,6 +301,7 @@ public class SyncStateRepository : ISyncStateRepository
         const string sql = @"
             DELETE FROM SyncStates
             WHERE SyncStatus = 'Synced'
+              AND EntityType <> 'SyncCursor'
               AND LastSyncedAtUnixUTC IS NOT NULL
               AND LastSyncedAtUnixUTC < @CutoffTimestamp";
 
