@@ -43,7 +43,7 @@ public partial class ImportService : IImportService
             // The parsed clock time is kept and only labelled UTC, so a cell reading "dd/MM/yyyy
             // 14:30" becomes "yyyy-MM-ddT14:30:00Z". Shifting it into the event's zone is left to
             // ApplyEventTimezone.
-            mapped.Fields[fieldName] = DateTime.SpecifyKind(dt, DateTimeKind.Utc).ToString("yyyy-MM-ddTHH:mm:ssZ");
+            mapped.Fields[fieldName] = DateTime.SpecifyKind(dt, DateTimeKind.Utc).ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture);
         }
     }
 
