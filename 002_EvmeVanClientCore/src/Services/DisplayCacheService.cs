@@ -180,8 +180,8 @@ public class DisplayCacheService
     {
         var full = Path.GetFullPath(Path.Combine(_cacheDir, cacheKey.Replace('/', Path.DirectorySeparatorChar)));
         // Keys that resolve outside the cache folder, e.g. with "..", return null instead of a
-        // file path.
-        if (!full.StartsWith(Path.GetFullPath(_cacheDir), StringComparison.OrdinalIgnoreCase))
+        // file path; the separator keeps a sibling folder such as "displaycache2" out.
+        if (!full.StartsWith(Path.GetFullPath(_cacheDir) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             return null;
         return File.Exists(full) ? full : null;
     }
