@@ -750,8 +750,8 @@ public class PersonService : IPersonService
         if (viaPerson == null)
             return new BarcodeScanResult(null, false);
 
-        // Membership counts links of any item type in the event and includes deleted links as
-        // returned by the repository.
+        // Membership counts links of any item type in the event; the repository returns live
+        // links only.
         var isMemberOfEvent = (await _itemParticipantRepository.GetByParticipantIdAsync(viaPerson.Id, cancellationToken))
             .Any(l => string.Equals(l.EventCode, eventCode, StringComparison.OrdinalIgnoreCase));
         return new BarcodeScanResult(PersonMapper.ToDto(viaPerson), isMemberOfEvent);
