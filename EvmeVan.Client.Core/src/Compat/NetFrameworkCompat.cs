@@ -53,7 +53,7 @@ namespace System
             public string[] Split(char separator, StringSplitOptions options)
             {
                 IEnumerable<string> parts = value.Split(separator);
-                if (((int)options & 2) != 0)
+                if ((options & StringSplitOptions.TrimEntries) != 0)
                     parts = parts.Select(p => p.Trim());
                 if ((options & StringSplitOptions.RemoveEmptyEntries) != 0)
                     parts = parts.Where(p => p.Length > 0);
