@@ -138,7 +138,7 @@ public class StationMediaCacheService
             }
 
             // Writing to .tmp and moving last means a crash never leaves a partial file under the
-            // final name that line 288 would accept.
+            // final name that the File.Exists check above would accept.
             File.Move(tempPath, finalPath, overwrite: true);
             Console.WriteLine($"StationMediaCache: cached {entry.SlotName} ({storedName})");
         }
