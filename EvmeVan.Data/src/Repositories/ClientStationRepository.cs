@@ -44,7 +44,7 @@ public class ClientStationRepository : IClientStationRepository
                 ClientVersion = excluded.ClientVersion,
                 HubUrl = excluded.HubUrl,
                 LastSeenUnixUTC = excluded.LastSeenUnixUTC,
-                -- File state only advances when the station reports it (E6):
+                -- File state only advances when the station reports it:
                 -- a heartbeat without a report must not erase the last one.
                 FileStateJson = COALESCE(excluded.FileStateJson, ClientStations.FileStateJson),
                 FileStateAtUnixUTC = COALESCE(excluded.FileStateAtUnixUTC, ClientStations.FileStateAtUnixUTC)",
