@@ -163,7 +163,7 @@ namespace EvmeVan.Data.Repositories
 
             using var conn = _dbFactory.CreateConnection();
             var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var rows = await conn.ExecuteAsync(@"
+            return await conn.ExecuteAsync(@"
             UPDATE ImportQueue SET
                 Status     = @Status,
                 ReviewedBy = @ReviewedBy,
@@ -176,7 +176,6 @@ namespace EvmeVan.Data.Repositories
                     ReviewedBy = reviewedBy,
                     ReviewedAt = now
                 });
-            return rows;
         }
 
         /// <summary>

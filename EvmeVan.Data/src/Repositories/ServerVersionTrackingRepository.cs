@@ -179,11 +179,9 @@ namespace EvmeVan.Data.Repositories
             WHERE datetime(LastReportedUtc) < datetime('now', '-' || @ThresholdMinutes || ' minutes')
               AND IsOnline = 1";
 
-            var affected = await connection.ExecuteAsync(
+            return await connection.ExecuteAsync(
                 sql,
                 new { ThresholdMinutes = offlineThresholdMinutes });
-
-            return affected;
         }
 
         public async Task DeleteAsync(

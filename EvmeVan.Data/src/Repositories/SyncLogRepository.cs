@@ -392,8 +392,7 @@ public class SyncLogRepository : ISyncLogRepository
     public async Task<int> GetCountAsync(CancellationToken cancellationToken = default)
     {
         using var connection = _dbFactory.CreateConnection();
-        var result = await connection.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM SyncLogs");
-        return result;
+        return await connection.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM SyncLogs");
     }
 
     /// <summary>
