@@ -59,10 +59,10 @@ public class HardDeleteService : IHardDeleteService
 
         // Always fetch including deleted rows, then apply the caller's own
         // active/deleted filters in-memory.
-        var all2 = await _itemRepo.GetByEntityTypeAsync((int)entityType, true, ct);
+        var items = await _itemRepo.GetByEntityTypeAsync((int)entityType, true, ct);
         // The same flag rules as for people apply here. The event-code match is exact and ignores
         // case, while the title match is a case-insensitive substring.
-        return all2
+        return items
             .Where(i => includeActive || i.Deleted == 1)
             .Where(i => includeDeleted || i.Deleted == null || i.Deleted == 0)
             .Where(i => string.IsNullOrWhiteSpace(eventCodeFilter)

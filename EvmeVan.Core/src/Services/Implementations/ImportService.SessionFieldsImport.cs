@@ -77,21 +77,21 @@ public partial class ImportService
 
             var newStart = TryParseFlexibleDate(startRaw);
             var newEnd   = TryParseFlexibleDate(endRaw);
-            var newStartLocal = newStart.HasValue ? await ApplyEventTimezone(newStart.Value, eventCode, ct) : (DateTimeOffset?)null;
-            var newEndLocal   = newEnd.HasValue   ? await ApplyEventTimezone(newEnd.Value,   eventCode, ct) : (DateTimeOffset?)null;
+            var newStartUtc = newStart.HasValue ? await ApplyEventTimezone(newStart.Value, eventCode, ct) : (DateTimeOffset?)null;
+            var newEndUtc   = newEnd.HasValue   ? await ApplyEventTimezone(newEnd.Value,   eventCode, ct) : (DateTimeOffset?)null;
 
             // Times are only filled in when the stored Unix value is null, zero or negative; a
             // session with real times keeps them.
-            if (newStartLocal.HasValue && existing.StartDateTimeUnixUTC is null or <= 0L)
+            if (newStartUtc.HasValue && existing.StartDateTimeUnixUTC is null or <= 0L)
             {
-                existing.StartDateTime         = newStartLocal;
-                existing.StartDateTimeUnixUTC  = newStartLocal.Value.ToUnixTimeSeconds();
+                existing.StartDateTime         = newStartUtc;
+                existing.StartDateTimeUnixUTC  = newStartUtc.Value.ToUnixTimeSeconds();
                 changed = true;
             }
-            if (newEndLocal.HasValue && existing.EndDateTimeUnixUTC is null or <= 0L)
+            if (newEndUtc.HasValue && existing.EndDateTimeUnixUTC is null or <= 0L)
             {
-                existing.EndDateTime         = newEndLocal;
-                existing.EndDateTimeUnixUTC  = newEndLocal.Value.ToUnixTimeSeconds();
+                existing.EndDateTime         = newEndUtc;
+                existing.EndDateTimeUnixUTC  = newEndUtc.Value.ToUnixTimeSeconds();
                 changed = true;
             }
             // Ensures start is never null after an update, using the epoch with Unix 0 as the

@@ -546,10 +546,10 @@ public class PosterService : IPosterService
         }
 
         // Check if relationship already exists
-        var existing = (await _itemParticipantRepository.GetByItemIdAsync(posterId.ToString(), cancellationToken))
+        var alreadyLinked = (await _itemParticipantRepository.GetByItemIdAsync(posterId.ToString(), cancellationToken))
             .Any(r => r.ParticipantId == participantId.ToString() && r.ItemParticipantTypeName == participantType.ToString());
         
-        if (existing)
+        if (alreadyLinked)
         {
             return false;
         }

@@ -65,18 +65,18 @@ public class PresentationPathResolver : IPresentationPathResolver
 
     private static string SanitizeFileName(string value)
     {
-        var invalid = value.ToCharArray();
-        for (var index = 0; index < invalid.Length; index++)
+        var chars = value.ToCharArray();
+        for (var index = 0; index < chars.Length; index++)
         {
             // Control characters and characters reserved in Windows file names become underscores,
             // keeping one character per input character.
-            if (invalid[index] < 32 || invalid[index] == '"' || invalid[index] == '<' || invalid[index] == '>' || invalid[index] == '|' || invalid[index] == '/' || invalid[index] == '\\' || invalid[index] == ':' || invalid[index] == '*' || invalid[index] == '?')
+            if (chars[index] < 32 || chars[index] == '"' || chars[index] == '<' || chars[index] == '>' || chars[index] == '|' || chars[index] == '/' || chars[index] == '\\' || chars[index] == ':' || chars[index] == '*' || chars[index] == '?')
             {
-                invalid[index] = '_';
+                chars[index] = '_';
             }
         }
 
-        var sanitized = new string(invalid);
+        var sanitized = new string(chars);
         // A name that is blank or all whitespace becomes "file".
         return string.IsNullOrWhiteSpace(sanitized) ? "file" : sanitized;
     }
@@ -111,12 +111,12 @@ public class PresentationPathResolver : IPresentationPathResolver
             if (presentationStart is > 0)
             {
                 var startUtc = System.DateTimeOffset.FromUnixTimeSeconds(presentationStart.Value);
-                var eventTimeZone = await _eventService.GetByEventCodeAsync(eventCode, ct);
+                var evt = await _eventService.GetByEventCodeAsync(eventCode, ct);
                 // Without an event time zone the UTC start is used as is, so dates and times may
                 // differ from local schedules.
-                var localStart = string.IsNullOrWhiteSpace(eventTimeZone?.TimeZone)
+                var localStart = string.IsNullOrWhiteSpace(evt?.TimeZone)
                     ? startUtc
-                    : _timeZoneService.ConvertFromUtc(startUtc, eventTimeZone.TimeZone!);
+                    : _timeZoneService.ConvertFromUtc(startUtc, evt.TimeZone!);
                 dateSegment = localStart.ToString("yyyy-MM-dd");
                 timeSegment = localStart.ToString("HHmm");
             }

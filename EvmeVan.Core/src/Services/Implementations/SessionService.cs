@@ -150,7 +150,7 @@ public class SessionService : ISessionService
         // The dictionary is keyed by item id across all types in the event, so a room that belongs
         // to the same event is found here. ToDictionary throws if the repository ever returns a
         // duplicate id.
-        var sessionsById = allItems.ToDictionary(e => e.Id);
+        var itemsById = allItems.ToDictionary(e => e.Id);
         // Only presentations with a SessionId are counted. A session with none gets 0 from
         // GetValueOrDefault.
         var presentationsBySessionId = allItems
@@ -161,7 +161,7 @@ public class SessionService : ISessionService
         foreach (var dto in dtos)
         {
             string? roomName = null;
-            if (!string.IsNullOrWhiteSpace(dto.RoomId) && sessionsById.TryGetValue(dto.RoomId, out var room))
+            if (!string.IsNullOrWhiteSpace(dto.RoomId) && itemsById.TryGetValue(dto.RoomId, out var room))
                 roomName = room.Title;
             else if (!string.IsNullOrWhiteSpace(dto.RoomId))
             {

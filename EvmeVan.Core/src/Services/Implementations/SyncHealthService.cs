@@ -50,16 +50,16 @@ public class SyncHealthService : ISyncHealthService
         foreach (var assignment in assignments.Where(a => a.IsActive))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (!eventStateByCode.TryGetValue(assignment.EventCode, out var exists))
+            if (!eventStateByCode.TryGetValue(assignment.EventCode, out var isDeleted))
             {
                 var local = await _eventService.GetByEventCodeAsync(assignment.EventCode, cancellationToken, true);
-                exists = local != null ? local.Deleted : null;
-                eventStateByCode[assignment.EventCode] = exists;
+                isDeleted = local != null ? local.Deleted : null;
+                eventStateByCode[assignment.EventCode] = isDeleted;
             }
 
             // Missing and deleted events both report as AssignmentEventDeleted, and skip the
             // staleness check.
-            if (!exists.HasValue || exists.Value)
+            if (!isDeleted.HasValue || isDeleted.Value)
             {
                 findings.Add(new SyncHealthFinding(
                     SyncHealthKind.AssignmentEventDeleted, assignment.EventCode, assignment.ServerCode, assignment.LastSyncDateTime));
