@@ -1,3 +1,5 @@
+using EvmeVan.Core.Enums;
+
 namespace EvmeVan.Core.DTOs;
 
 /// <summary>
@@ -44,12 +46,12 @@ public class SpeakerScheduleItemDto
     /// <summary>
     /// Whether this role allows file upload.
     /// </summary>
-    public bool IsSpeakerRole => Role is 1 or 2;
+    public bool IsSpeakerRole => (ItemParticipantType)Role is ItemParticipantType.Speaker or ItemParticipantType.CoSpeaker;
 
     /// <summary>
     /// Whether this role has moderator-level access.
     /// </summary>
-    public bool IsModeratorRole => Role is 5 or 6 or 10;
+    public bool IsModeratorRole => (ItemParticipantType)Role is ItemParticipantType.Moderator or ItemParticipantType.CoModerator or ItemParticipantType.Facilitator;
 
     /// <summary>
     /// Current file state for uploads.

@@ -1,3 +1,4 @@
+using EvmeVan.Core.Enums;
 using EvmeVan.Data.Entities;
 using System.Text.Json;
 
@@ -16,15 +17,15 @@ public static class EntityMetadataTracking
 	/// These numeric codes must match EntityMetadataType values stored on the rows and those the
 	/// local edge expects; renumbering breaks replication of existing data.
 	/// </summary>
-	public const int PreviewRoomConfigType = 20;
-	public const int ENameConfigType = 21;
-	public const int ParticipantCheckInType = 25;
-	public const int QuestionDisclosureType = 30;
-	public const int QuestionConflictOfInterestType = 31;
-	public const int QuestionRegistrationType = 32;
-	public const int QuestionDeclarationType = 33;
-	public const int QuestionAuthorisationType = 34;
-	public const int StationMediaType = 40;
+	public const int PreviewRoomConfigType = (int)EntityMetadataType.PreviewRoomConfig;
+	public const int ENameConfigType = (int)EntityMetadataType.ENameConfig;
+	public const int ParticipantCheckInType = (int)EntityMetadataType.ParticipantCheckIn;
+	public const int QuestionDisclosureType = (int)EntityMetadataType.QuestionDisclosure;
+	public const int QuestionConflictOfInterestType = (int)EntityMetadataType.QuestionConflictOfInterest;
+	public const int QuestionRegistrationType = (int)EntityMetadataType.QuestionRegistration;
+	public const int QuestionDeclarationType = (int)EntityMetadataType.QuestionDeclaration;
+	public const int QuestionAuthorisationType = (int)EntityMetadataType.QuestionAuthorisation;
+	public const int StationMediaType = (int)EntityMetadataType.StationMedia;
 
 	// EntityMetadataType codes that carry event data and are mirrored to the local edge.
 	// Everything else stays central-only.

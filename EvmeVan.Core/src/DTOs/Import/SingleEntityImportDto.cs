@@ -36,7 +36,7 @@ public class ImportRequestDto
     /// <summary>
     /// The role assigned to all persons imported on this pass.
     /// </summary>
-    public int DefaultPersonRole { get; set; } = 4;
+    public int DefaultPersonRole { get; set; } = (int)AppRole.Participant;
 }
 
 /// <summary>

@@ -131,7 +131,7 @@ public partial class ImportService : IImportService
         string? eventCode,
         int rowIndex,
         CancellationToken ct,
-        int defaultPersonRole = 4)
+        int defaultPersonRole = (int)AppRole.Participant)
     {
         return (await PersistRowWithIdAsync(entityType, mapped, eventCode, rowIndex, ct, defaultPersonRole)).Error;
     }
@@ -146,7 +146,7 @@ public partial class ImportService : IImportService
         string? eventCode,
         int rowIndex,
         CancellationToken ct,
-        int defaultPersonRole = 4)
+        int defaultPersonRole = (int)AppRole.Participant)
     {
         // Any exception, cancellation included, becomes an error for this row, so the remaining
         // rows still run.
@@ -291,7 +291,7 @@ public partial class ImportService : IImportService
         }
     }
 
-    private async Task<string> PersistPersonAsync(MappedRow mapped, CancellationToken ct, int defaultRole = 4)
+    private async Task<string> PersistPersonAsync(MappedRow mapped, CancellationToken ct, int defaultRole = (int)AppRole.Participant)
     {
         var dto = new PersonDto
         {

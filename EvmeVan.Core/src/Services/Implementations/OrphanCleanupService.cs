@@ -18,7 +18,7 @@ public class OrphanCleanupService : IOrphanCleanupService
 {
     private const int InFlightGraceDays = 7;
 
-    private const int ParticipantRole = 4;
+    private const int ParticipantRole = (int)AppRole.Participant;
 
     private readonly IItemParticipantRepository _linkRepo;
     private readonly IItemRepository _itemRepo;
@@ -101,7 +101,7 @@ public class OrphanCleanupService : IOrphanCleanupService
         await Log("Scanning Tracking rows...");
         // Load per-event tracking for each event item
         var allEventItems = allItems
-            .Where(i => i.EntityType == 1)
+            .Where(i => i.EntityType == (int)EntityType.Event)
             .ToList();
 
         var allTracking = new List<Tracking>();

@@ -540,7 +540,7 @@ public class PersonService : IPersonService
             {
                 Id = Guid.NewGuid().ToString(),
                 EventCode = "GLOBAL",
-                EntityType = 6,
+                EntityType = (int)EntityType.Person,
                 EntityTypeName = "Person",
                 ParentEntityId = personId,
                 TrackingType = (int)trackingType,
@@ -578,8 +578,8 @@ public class PersonService : IPersonService
         var events = new List<EventDto>();
         foreach (var eventCode in distinctEventCodes)
         {
-            // Entity type 1 is the event item; only the first match per code is used.
-            var eventItems = await _itemRepository.GetByEventCodeAndEntityTypeAsync(eventCode, 1);
+            // Only the first event item per code is used.
+            var eventItems = await _itemRepository.GetByEventCodeAndEntityTypeAsync(eventCode, (int)ItemType.Event);
             var eventItem = eventItems.FirstOrDefault();
             if (eventItem != null)
             {
@@ -624,7 +624,7 @@ public class PersonService : IPersonService
         foreach (var assignment in currentAssignments)
         {
             var item = await _itemRepository.GetByIdAsync(assignment.ItemId, cancellationToken);
-            if (item != null && item.EntityType == 1) // EntityTypeId: 1 = Event (e.g. Conference)
+            if (item != null && item.EntityType == (int)ItemType.Event)
             {
                 currentEventAssignments.Add(assignment);
             }

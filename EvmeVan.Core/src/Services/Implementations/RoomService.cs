@@ -2,6 +2,7 @@ using FluentValidation;
 using EvmeVan.Core.Configuration;
 using EvmeVan.Core.DTOs;
 using EvmeVan.Core.DTOs.Import;
+using EvmeVan.Core.Enums;
 using EvmeVan.Core.Mapping;
 using EvmeVan.Data.Entities;
 using EvmeVan.Data.Repositories;
@@ -52,7 +53,7 @@ namespace EvmeVan.Core.Services.Implementations
         {
             var entity = await _itemRepository.GetByIdAsync(roomId.ToString(), cancellationToken);
             // An item of another type under this id is treated as not found.
-            if (entity == null || entity.EntityType != 2) // Room
+            if (entity == null || entity.EntityType != (int)EntityType.Room)
             {
                 return null;
             }
@@ -72,7 +73,7 @@ namespace EvmeVan.Core.Services.Implementations
 
             // A room matches on its code (InternalCodeStr) or Title, ignoring case. When several
             // rooms match, the first one in repository order wins.
-            var rooms = await _itemRepository.GetByEntityTypeAsync(2, false, cancellationToken); // EntityType 2 = Room
+            var rooms = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Room, false, cancellationToken);
             var entity = rooms.FirstOrDefault(r => 
                 r.InternalCodeStr?.Equals(roomCode, StringComparison.OrdinalIgnoreCase) == true ||
                 r.Title?.Equals(roomCode, StringComparison.OrdinalIgnoreCase) == true);
@@ -97,7 +98,7 @@ namespace EvmeVan.Core.Services.Implementations
 
             // Only Title is compared here. Duplicate titles resolve to whichever room the
             // repository returns first.
-            var rooms = await _itemRepository.GetByEntityTypeAsync(2, false, cancellationToken); // EntityType 2 = Room
+            var rooms = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Room, false, cancellationToken);
             var entity = rooms.FirstOrDefault(r => 
                 r.Title?.Equals(roomName, StringComparison.OrdinalIgnoreCase) == true);
 
@@ -114,7 +115,7 @@ namespace EvmeVan.Core.Services.Implementations
         /// <inheritdoc />
         public async Task<IEnumerable<RoomDto>> GetAllAsync(CancellationToken cancellationToken = default)
         {
-            var entities = await _itemRepository.GetByEntityTypeAsync(2, false, cancellationToken); // EntityType 2 = Room
+            var entities = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Room, false, cancellationToken);
             var dtos = RoomMapper.ToDto(entities).ToList();
 
             // Enrich each room with its sessions
@@ -130,7 +131,7 @@ namespace EvmeVan.Core.Services.Implementations
         /// <inheritdoc />
         public async Task<IEnumerable<RoomDto>> GetAllIncludingDeletedAsync(CancellationToken cancellationToken = default)
         {
-            var entities = await _itemRepository.GetByEntityTypeAsync(2, true, cancellationToken); // EntityType 2 = Room  includeDeleted
+            var entities = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Room, true, cancellationToken); // includeDeleted
             var dtos = RoomMapper.ToDto(entities).ToList();
 
             // Enrich each room with its sessions
@@ -147,14 +148,14 @@ namespace EvmeVan.Core.Services.Implementations
         {
             var eventEntity = await _itemRepository.GetByIdAsync(eventId.ToString(), cancellationToken);
             // An id that exists but is not an event gives an empty list rather than an error.
-            if (eventEntity == null || eventEntity.EntityType != 1) // Event
+            if (eventEntity == null || eventEntity.EntityType != (int)EntityType.Event)
             {
                 return Enumerable.Empty<RoomDto>();
             }
 
             // Get rooms that belong to this event (via EventCode)
             var roomEntities = await _itemRepository.GetByEventCodeAsync(eventEntity.EventCode, cancellationToken);
-            var rooms = roomEntities.Where(e => e.EntityType == 2); // Room
+            var rooms = roomEntities.Where(e => e.EntityType == (int)EntityType.Room);
             var dtos = RoomMapper.ToDto(rooms).ToList();
 
             // Enrich each room with its sessions
@@ -174,7 +175,7 @@ namespace EvmeVan.Core.Services.Implementations
                 return Enumerable.Empty<RoomDto>();
             }
 
-            var allRooms = await _itemRepository.GetByEntityTypeAsync(2, false, cancellationToken); // EntityType 2 = Room
+            var allRooms = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Room, false, cancellationToken);
             // Building is matched as a case-insensitive substring of Description. A room with no
             // description never matches.
             var filtered = allRooms.Where(e => 
@@ -193,7 +194,7 @@ namespace EvmeVan.Core.Services.Implementations
         /// <inheritdoc />
         public async Task<IEnumerable<RoomDto>> GetByMinCapacityAsync(int minCapacity, CancellationToken cancellationToken = default)
         {
-            var allRooms = await _itemRepository.GetByEntityTypeAsync(2, false, cancellationToken); // EntityType 2 = Room
+            var allRooms = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Room, false, cancellationToken);
             // A missing NumOfClicks counts as 0, so such rooms pass only when minCapacity is 0 or
             // less.
             var filtered = allRooms.Where(e => (e.NumOfClicks ?? 0) >= minCapacity);
@@ -238,7 +239,7 @@ namespace EvmeVan.Core.Services.Implementations
                 return Enumerable.Empty<RoomDto>();
             }
 
-            var allRooms = await _itemRepository.GetByEntityTypeAsync(2, false, cancellationToken); // EntityType 2 = Room
+            var allRooms = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Room, false, cancellationToken);
             // Both sides are lowercased with the invariant culture, giving a culture-independent
             // substring match across four fields.
             var searchLower = searchTerm.ToLowerInvariant();
@@ -374,7 +375,7 @@ namespace EvmeVan.Core.Services.Implementations
             }
 
             var existingEntity = await _itemRepository.GetByIdAsync(roomDto.Id, cancellationToken);
-            if (existingEntity == null || existingEntity.EntityType != 2) // Room
+            if (existingEntity == null || existingEntity.EntityType != (int)EntityType.Room)
             {
                 throw new InvalidOperationException($"Room with ID '{roomDto.Id}' not found.");
             }
@@ -425,7 +426,7 @@ namespace EvmeVan.Core.Services.Implementations
         public async Task<bool> DeleteAsync(Guid roomId, CancellationToken cancellationToken = default, string? syncSource = null, Func<string, Task>? onProgress = null)
         {
             var entity = await _itemRepository.GetByIdAsync(roomId.ToString(), cancellationToken);
-            if (entity == null || entity.EntityType != 2) // Room
+            if (entity == null || entity.EntityType != (int)EntityType.Room)
             {
                 return false;
             }
@@ -544,7 +545,7 @@ namespace EvmeVan.Core.Services.Implementations
             // The third argument asks for deleted items too, which is what lets a soft-deleted
             // room be found for restore.
             var entity = await _itemRepository.GetByIdAsync(roomId.ToString(), cancellationToken, true);
-            if (entity == null || entity.EntityType != 2) // Room
+            if (entity == null || entity.EntityType != (int)EntityType.Room)
             {
                 return false;
             }
@@ -626,7 +627,7 @@ namespace EvmeVan.Core.Services.Implementations
         /// <inheritdoc />
         public async Task<IEnumerable<SessionDto>> GetSessionsAsync(Guid roomId, CancellationToken cancellationToken = default)
         {
-            var entities = await _itemRepository.GetByEntityTypeAsync(3, false, cancellationToken); // EntityType 3 = Session
+            var entities = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Session, false, cancellationToken);
             // The room id is compared as a string in the Guid default format, so RoomId values
             // stored in another format will not match.
             var filtered = entities.Where(e => e.RoomId == roomId.ToString());
@@ -645,7 +646,7 @@ namespace EvmeVan.Core.Services.Implementations
             var startOfDay = new DateTimeOffset(dateTime.Date, dateTime.Offset).ToUnixTimeSeconds();
             var endOfDay = new DateTimeOffset(dateTime.Date.AddDays(1), dateTime.Offset).ToUnixTimeSeconds();
 
-            var entities = await _itemRepository.GetByEntityTypeAsync(3, false, cancellationToken); // EntityType 3 = Session
+            var entities = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Session, false, cancellationToken);
             var filtered = entities.Where(e => 
                 e.RoomId == roomId.ToString() && 
                 e.StartDateTimeUnixUTC >= startOfDay && 
@@ -657,7 +658,7 @@ namespace EvmeVan.Core.Services.Implementations
         /// <inheritdoc />
         public async Task<bool> IsAvailableAsync(Guid roomId, long startTime, long endTime, Guid? excludeSessionId = null, CancellationToken cancellationToken = default)
         {
-            var sessions = await _itemRepository.GetByEntityTypeAsync(3, false, cancellationToken); // EntityType 3 = Session
+            var sessions = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Session, false, cancellationToken);
             var roomSessions = sessions.Where(e => e.RoomId == roomId.ToString());
 
             if (excludeSessionId.HasValue)
@@ -687,13 +688,13 @@ namespace EvmeVan.Core.Services.Implementations
         public async Task<SessionDto?> GetCurrentSessionAsync(Guid roomId, CancellationToken cancellationToken = default)
         {
             var currentTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var sessions = await _itemRepository.GetByEntityTypeAsync(3, false, cancellationToken); // EntityType 3 = Session
+            var sessions = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Session, false, cancellationToken);
 
             // The end bound is inclusive and start is inclusive, so a session is current at both
             // its first and last second. Only sessions with IsActive equal to 1 qualify.
             var currentSession = sessions.FirstOrDefault(e => 
                 e.RoomId == roomId.ToString() && 
-                e.EntityType == 3 && // Session
+                e.EntityType == (int)EntityType.Session &&
                 e.StartDateTimeUnixUTC <= currentTime && 
                 e.EndDateTimeUnixUTC >= currentTime &&
                 e.IsActive == 1);
@@ -705,12 +706,12 @@ namespace EvmeVan.Core.Services.Implementations
         public async Task<SessionDto?> GetNextSessionAsync(Guid roomId, CancellationToken cancellationToken = default)
         {
             var currentTime = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var sessions = await _itemRepository.GetByEntityTypeAsync(3, false, cancellationToken); // EntityType 3 = Session
+            var sessions = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Session, false, cancellationToken);
 
             var nextSession = sessions
                 .Where(e => 
                     e.RoomId == roomId.ToString() && 
-                    e.EntityType == 3 && // Session
+                    e.EntityType == (int)EntityType.Session &&
                     e.StartDateTimeUnixUTC > currentTime &&
                     e.IsActive == 1)
                 .OrderBy(e => e.StartDateTimeUnixUTC)
@@ -800,11 +801,11 @@ namespace EvmeVan.Core.Services.Implementations
 
                 var eventCode = eventEntity.EventCode;
                 entities = await _itemRepository.GetByEventCodeAsync(eventCode, cancellationToken);
-                entities = entities.Where(e => e.EntityType == 2); // Room
+                entities = entities.Where(e => e.EntityType == (int)EntityType.Room);
                 return entities.Count();
             }
 
-            entities = await _itemRepository.GetByEntityTypeAsync(2, false, cancellationToken); // EntityType 2 = Room
+            entities = await _itemRepository.GetByEntityTypeAsync((int)EntityType.Room, false, cancellationToken);
             return entities.Count();
         }
 
@@ -812,7 +813,7 @@ namespace EvmeVan.Core.Services.Implementations
         public async Task<RoomDto> AssignEquipmentAsync(Guid roomId, IEnumerable<string> equipment, CancellationToken cancellationToken = default)
         {
             var entity = await _itemRepository.GetByIdAsync(roomId.ToString(), cancellationToken);
-            if (entity == null || entity.EntityType != 2) // Room
+            if (entity == null || entity.EntityType != (int)EntityType.Room)
             {
                 throw new InvalidOperationException($"Room with ID '{roomId}' not found.");
             }
