@@ -62,7 +62,7 @@ namespace EvmeVan.Core.Mapping
                 ThumbnailWebUri = entity.ThumbnailWebUri?.ToString(),
                 SlideCount = entity.SlideCount,
 
-                // Speaker (T056: Populated from SpeakerId/OverrideSpeakerName)
+                // Speaker (populated from SpeakerId/OverrideSpeakerName)
                 SpeakerId = entity.SpeakerId,
                 SpeakerName = null, // Populated in service layer
                 Speakers = new List<PersonDto>(),
@@ -204,7 +204,7 @@ namespace EvmeVan.Core.Mapping
                 ThumbnailWebUri = MappingExtensions.SafeParseInt(dto.ThumbnailWebUri),
                 SlideCount = dto.SlideCount,
 
-                // Speaker (T056: Primary speaker from SpeakerId)
+                // Speaker (primary speaker from SpeakerId)
                 SpeakerId = dto.SpeakerId,
                 OverrideSpeakerName = dto.OverrideSpeakerName,
 
@@ -335,7 +335,7 @@ namespace EvmeVan.Core.Mapping
             entity.ThumbnailWebUri = MappingExtensions.SafeParseInt(dto.ThumbnailWebUri);
             entity.SlideCount = dto.SlideCount;
 
-            // Update speaker (T056: SpeakerId only)
+            // Update speaker (SpeakerId only)
             entity.SpeakerId = dto.SpeakerId;
             entity.OverrideSpeakerName = dto.OverrideSpeakerName;
 

@@ -156,18 +156,18 @@ public interface ISessionService
 
     /// <summary>
     /// Get the moderator attendees of a session, sorted by LineNumber then Order
-    /// (Cloud-wins, ADR-2). Session moderators live on ItemParticipant (Phase 2).
+    /// (Cloud-wins). Session moderators live on ItemParticipant.
     /// </summary>
     Task<IEnumerable<SessionModeratorDto>> GetModeratorsAsync(string sessionId, CancellationToken ct = default);
 
     /// <summary>
-    /// Add a person as moderator to a session (Phase 2 — Cloud-wins: cloud-direct, no sync rows).
+    /// Add a person as moderator to a session (Cloud-wins: cloud-direct, no sync rows).
     /// </summary>
     Task<SessionModeratorDto> AddModeratorAsync(string sessionId, string personId,
         int lineNumber, int order, bool isPrimary, string? currentUser = null, CancellationToken ct = default);
 
     /// <summary>
-    /// Remove a moderator from a session (Phase 2).
+    /// Remove a moderator from a session.
     /// </summary>
     Task<bool> RemoveModeratorAsync(string itemParticipantId, CancellationToken ct = default);
 }

@@ -5,7 +5,7 @@ namespace EvmeVan.Core.Services;
 
 /// <summary>
 /// Builds the signage display payload for sessions in a room.
-/// Walks Session → Presentation → Moderators — computed at read time, never stored (ADR-2).
+/// Walks Session → Presentation → Moderators — computed at read time, never stored.
 /// </summary>
 public interface ISignageService
 {

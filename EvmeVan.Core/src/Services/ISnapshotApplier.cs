@@ -2,7 +2,7 @@ namespace EvmeVan.Core.Services;
 
 /// <summary>
 /// Applies the @sync-fields without an entity-specific service — drafting
-/// SessionMedia (lands in BL-11.4 with the upload service) and drafting a new
+/// SessionMedia (lands with the upload service) and drafting a new
 /// Presentation (deserialized into dbContext.Presentations directly).
 /// </summary>
 public interface ISnapshotApplier

@@ -5,7 +5,7 @@ namespace EvmeVan.Core.Services;
 
 /// <summary>
 /// Editable photo/image assignments for the per-room / per-session station
-/// surfaces (idea.md §4.4). Three behaviours matter beyond plain CRUD:
+/// surfaces. Three behaviours matter beyond plain CRUD:
 ///
 /// - <see cref="AllowedExtensions"/> is the accepted-type allow-list — raster
 ///   photos plus animated GIF, SVG artwork, video and slide decks, so a station

@@ -3,7 +3,7 @@ namespace EvmeVan.Core.Services;
 /// <summary>
 /// Notifies the cloud SyncHub that a server should subscribe to sync for a newly
 /// assigned event, immediately — so its changes don't wait for the next periodic
-/// background cycle. Called when an event code is assigned to the server (step 6).
+/// background cycle. Called when an event code is assigned to the server.
 /// </summary>
 public interface ISyncEventSubscriptionNotifier
 {

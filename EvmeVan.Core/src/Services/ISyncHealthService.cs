@@ -1,7 +1,7 @@
 namespace EvmeVan.Core.Services;
 
 /// <summary>
-/// Pre-flight sync health check (issues #49, #50) - finds the ways a
+/// Pre-flight sync health check - finds the ways a
 /// subscribed event can drift or go stale BEFORE a sync run silently
 /// skips or loses data.
 /// </summary>

@@ -24,7 +24,7 @@ public interface ISyncService
     Task<SyncLog> SyncNowAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Manually trigger a sync operation (DEPRECATED - simplified for Phase 5.1)
+    /// Manually trigger a sync operation (DEPRECATED)
     /// </summary>
     Task<int> ForcePushAsync(CancellationToken cancellationToken = default);
 
@@ -34,12 +34,12 @@ public interface ISyncService
     Task<bool> SyncEntityAsync(string entityId, string entityType, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Detect changes that need to be synced (DEPRECATED - simplified for Phase 5.1)
+    /// Detect changes that need to be synced (DEPRECATED)
     /// </summary>
     Task<IEnumerable<SyncState>> DetectChangesAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Push local changes to cloud server (DEPRECATED - simplified for Phase 5.1)
+    /// Push local changes to cloud server (DEPRECATED)
     /// </summary>
     Task<SyncLog> PushChangesAsync(CancellationToken cancellationToken = default);
 
@@ -49,7 +49,7 @@ public interface ISyncService
     Task<SyncLog> PullChangesAsync(string? specificEventCode = null, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Resolve pending conflicts using server wins strategy (DEPRECATED - simplified for Phase 5.1)
+    /// Resolve pending conflicts using server wins strategy (DEPRECATED)
     /// </summary>
     Task<int> ResolveConflictsAsync(CancellationToken cancellationToken = default);
 
@@ -94,7 +94,7 @@ public interface ISyncService
     Task<IEnumerable<SyncLog>> GetSyncLogsByBatchIdAsync(string batchId, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Check if sync service is currently running (DEPRECATED - simplified for Phase 5.1)
+    /// Check if sync service is currently running (DEPRECATED)
     /// </summary>
     bool IsSyncRunning { get; }
 
@@ -129,7 +129,7 @@ public interface ISyncService
     Task ResetSyncStateAsync(string entityId, string entityType, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Get available cloud endpoints from earlier stage9_cloudservers
+    /// Get available cloud endpoints
     /// </summary>
     Task<IEnumerable<string>> GetAvailableCloudEndpointsAsync(CancellationToken cancellationToken = default);
 
@@ -138,7 +138,7 @@ public interface ISyncService
     /// </summary>
     Task<bool> TestConnectivityAsync(CancellationToken cancellationToken = default);
 
-    // ==================== Phase 5.2: API Methods ====================
+    // ==================== API Methods ====================
 
     /// <summary>
     /// Get changed entities since a specific timestamp (for HTTP push protocol)
@@ -167,12 +167,12 @@ public interface ISyncService
     /// Bump SyncMetadata.ModifiedAt on every entity of the event (idempotent).
     /// Used by OnboardEventWizard step 4 to make the newly-assigned event's data
     /// visible to any cloud client deriving `lastModified` from MAX(SyncVersion)
-    /// on the returned changes (e.g. the live signage app). See ADR-7.
+    /// on the returned changes (e.g. the live signage app).
     /// </summary>
     Task TouchAllEntitiesForEventAsync(string eventCode, string touchedBy, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Phase 10: adopt-not-create. For every EvmeVan.CloudServer-stamped entity
+    /// Adopt-not-create: for every EvmeVan.CloudServer-stamped entity
     /// of the event, write a tracking snapshot (all fields) WITHOUT touching the
     /// entity, so the browser-built LocalizationVersion chain is adopted server-side.
     /// </summary>

@@ -3,7 +3,7 @@ using EvmeVan.Core.DTOs.Import;
 namespace EvmeVan.Core.Services;
 
 /// <summary>
-/// Validates a mapped row against entity-type rules (Section 9 of the design doc).
+/// Validates a mapped row against entity-type rules.
 /// Returns empty list when the row is clean. Returns one ImportRowError per violated rule.
 /// </summary>
 public interface IValidationEngine

@@ -395,7 +395,7 @@ public class PosterService : IPosterService
             syncSource: syncSource,
             cancellationToken);
 
-        // TrackingService (Step 2 history): on Update (skip when this is a sync apply),
+        // TrackingService: on Update (skip when this is a sync apply),
         // record an Updated history row reflecting replica-side logical changes.
         if (_trackingWriter != null && !syncApply)
         {

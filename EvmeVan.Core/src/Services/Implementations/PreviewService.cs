@@ -155,7 +155,7 @@ public class PreviewService : IPreviewService
         var replaced = new List<(ItemVersion Old, string? BackupPath, string? Error)>();
 
         // Presentation-type uploads SUPERSEDE: the predecessor is backed up and soft-deleted
-        // first (5.2). Any version already stored under the same canonical name is superseded
+        // first. Any version already stored under the same canonical name is superseded
         // as well, so a replacement never collides with a stale row.
         var existing = (await _itemVersionRepository.GetByItemIdAsync(presentationId.ToString(), false))
             .Where(v => isPresentationType && IsPresentationTypeFile(v.FileName) || !string.IsNullOrWhiteSpace(v.FilePath) &&
@@ -285,7 +285,7 @@ public class PreviewService : IPreviewService
             // leaves neither pointing at a file that was deleted.
             await _thumbnailService.GenerateFolderThumbAsync(filePath, cancellationToken);
 
-            // Stable URI for the current presentation file (5.2 step 9): presentation-scoped, so
+            // Stable URI for the current presentation file: presentation-scoped, so
             // it keeps working across supersedes, and storage-type-independent.
             var item = await _itemRepository.GetByIdAsync(presentationId.ToString(), cancellationToken);
             if (item != null)
@@ -473,7 +473,7 @@ public class PreviewService : IPreviewService
 
     /// <summary>
     /// Moves a superseded file into the presentation's backup directory.
-    /// If a backup with that date stamp already exists, a counter is inserted (5.2 step 7).
+    /// If a backup with that date stamp already exists, a counter is inserted.
     /// </summary>
     private async Task<string> MoveToBackupAsync(
         Guid presentationId, string eventCode, string storageRoot, string sourcePath, string storedName,
