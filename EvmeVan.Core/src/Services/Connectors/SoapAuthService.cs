@@ -120,9 +120,9 @@ public sealed class SoapAuthService
                            xmlns:tns="http://europa.example.com/">
               <soap:Body>
                 <tns:Authenticate>
-                  <tns:databaseName>{SecurityEscape(databaseName)}</tns:databaseName>
-                  <tns:username>{SecurityEscape(username)}</tns:username>
-                  <tns:password>{SecurityEscape(password)}</tns:password>
+                  <tns:databaseName>{XmlEscape(databaseName)}</tns:databaseName>
+                  <tns:username>{XmlEscape(username)}</tns:username>
+                  <tns:password>{XmlEscape(password)}</tns:password>
                   {fromDateTag}
                 </tns:Authenticate>
               </soap:Body>
@@ -163,7 +163,7 @@ public sealed class SoapAuthService
     /// "&amp;" must be replaced first; otherwise the "&amp;" in each entity added afterwards would
     /// be escaped again, e.g. "&lt;" would turn into "&amp;amp;lt;".
     /// </summary>
-    private static string SecurityEscape(string value) =>
+    private static string XmlEscape(string value) =>
         value
             .Replace("&", "&amp;")
             .Replace("<", "&lt;")
