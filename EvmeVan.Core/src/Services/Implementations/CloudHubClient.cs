@@ -47,9 +47,7 @@ public class CloudHubClient : ICloudHubClient
                 return null;
             }
 
-            var events =
-                await response.Content.ReadFromJsonAsync<List<EventDto>>(_jsonOptions, cancellationToken);
-            return events;
+            return await response.Content.ReadFromJsonAsync<List<EventDto>>(_jsonOptions, cancellationToken);
         }
         catch (Exception ex)
         {
