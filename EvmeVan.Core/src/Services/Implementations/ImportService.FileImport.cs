@@ -169,7 +169,7 @@ public partial class ImportService : IImportService
                                             .Select(e => { e.RowIndex = rowIndex; return e; }));
 
             // ── 3d: Dedup ─────────────────────────────────────────────────────
-            var (isDuplicate, dupError) = await CheckDuplicateAsync(
+            var (isDuplicate, dupError, existingId) = await CheckDuplicateAsync(
                 request.EntityType, mapped, ct);
 
             if (isDuplicate)
@@ -184,9 +184,8 @@ public partial class ImportService : IImportService
                 }
                 // A person skipped as already on file is still listed in it, so the missing-person
                 // cleanup keeps its links.
-                if (string.Equals(request.EntityType, "Person", StringComparison.OrdinalIgnoreCase)
-                    && await _personService.GetByEmailAsync(mapped.Fields["Email"]!, ct, includeDeleted: true) is { } listed)
-                    importedPersonIds.Add(listed.Id);
+                if (string.Equals(request.EntityType, "Person", StringComparison.OrdinalIgnoreCase) && existingId != null)
+                    importedPersonIds.Add(existingId);
                 continue;
             }
 

@@ -74,7 +74,7 @@ public partial class ImportService : IImportService
         return null;
     }
 
-    private async Task<(bool IsDuplicate, ImportRowError? DupError)> CheckDuplicateAsync(
+    private async Task<(bool IsDuplicate, ImportRowError? DupError, string? ExistingId)> CheckDuplicateAsync(
         string entityType, MappedRow mapped, CancellationToken ct)
     {
         switch (entityType.Trim())
@@ -82,12 +82,12 @@ public partial class ImportService : IImportService
             case "Person":
             {
                 if (!mapped.Fields.TryGetValue("Email", out var email) || string.IsNullOrWhiteSpace(email))
-                    return (false, null);
+                    return (false, null, null);
 
                 // Deleted people are included, so a soft-deleted person with this email still
                 // blocks the row.
                 var existing = await _personService.GetByEmailAsync(email, ct, includeDeleted: true);
-                if (existing is null) return (false, null);
+                if (existing is null) return (false, null, null);
 
                 // A duplicate is a warning: the row is skipped, but the import goes on.
                 return (true, new ImportRowError
@@ -95,7 +95,7 @@ public partial class ImportService : IImportService
                     Field = "Email",
                     Message = $"Duplicate email '{email}' — row skipped (person already exists).",
                     Severity = "Warning"
-                });
+                }, existing.Id);
             }
 
             case "Session":
@@ -103,25 +103,25 @@ public partial class ImportService : IImportService
                 // Without an ExternalId or a session service, a session row is never treated as a
                 // duplicate.
                 if (!mapped.Fields.TryGetValue("ExternalId", out var extId) || string.IsNullOrWhiteSpace(extId) || _sessionService is null)
-                    return (false, null);
+                    return (false, null, null);
 
                 // Every session, deleted ones too, is fetched on each call and matched on
                 // ExternalId ignoring case.
                 var existing = (await _sessionService.GetAllIncludingDeletedAsync(ct))
                     .FirstOrDefault(s => string.Equals(s.ExternalId, extId, StringComparison.OrdinalIgnoreCase));
-                if (existing is null) return (false, null);
+                if (existing is null) return (false, null, null);
 
                 return (true, new ImportRowError
                 {
                     Field = "ExternalId",
                     Message = $"Duplicate ExternalId '{extId}' — session already exists.",
                     Severity = "Warning"
-                });
+                }, existing.Id);
             }
 
             // Room, Presentation and Poster rows are never flagged as duplicates.
             default:
-                return (false, null);
+                return (false, null, null);
         }
     }
 
