@@ -138,7 +138,7 @@ public class SessionServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task Duplicate_copies_the_session_and_takes_over_its_presentations()
+    public async Task Duplicate_copies_the_session_and_its_presentations()
     {
         var source = await _s.SessionAsync(null, 0, 60, "Workshop");
         var talk = await _s.PresentationAsync("Talk");
@@ -147,12 +147,15 @@ public class SessionServiceTests : IDisposable
         var copy = await _s.Sessions.DuplicateAsync(Guid.Parse(source.Id), "ignored", copyPresentations: true);
 
         Assert.Equal(("Workshop (Copy)", false, "S-L06-0002"), (copy.Title, copy.IsActive, copy.InternalCodeStr));
-        Assert.Equal(new[] { "Talk" }, (await _s.Sessions.GetPresentationsAsync(Guid.Parse(copy.Id))).Select(p => p.Title));
-        Assert.Empty(await _s.Sessions.GetPresentationsAsync(Guid.Parse(source.Id)));
+        var copied = Assert.Single(await _s.Sessions.GetPresentationsAsync(Guid.Parse(copy.Id)));
+        Assert.Equal(("Talk", 1), (copied.Title, copied.Order));
+        Assert.NotEqual(talk.Id, copied.Id);
+        Assert.Equal(talk.Id, Assert.Single(await _s.Sessions.GetPresentationsAsync(Guid.Parse(source.Id))).Id);
 
         var room = await _s.RoomAsync();
         var placed = await _s.SessionAsync(room.Id, 0, 60);
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _s.Sessions.DuplicateAsync(Guid.Parse(placed.Id), "x"));
+        var placedCopy = await _s.Sessions.DuplicateAsync(Guid.Parse(placed.Id), "x");
+        Assert.Equal((placed.StartDateTime, null), (placedCopy.StartDateTime, placedCopy.RoomId));
         await Assert.ThrowsAsync<InvalidOperationException>(() => _s.Sessions.DuplicateAsync(Guid.NewGuid(), "x"));
     }
 

@@ -955,8 +955,8 @@ public class SessionService : ISessionService
         if (sourceSession == null)
             throw new InvalidOperationException($"Source session with ID '{sourceSessionId}' not found.");
 
-        // The copy starts inactive but keeps the same room and times, so CreateAsync rejects it as
-        // conflicting with the source whenever the source has a room and both times.
+        // The copy starts inactive and keeps the times but not the room, since in the source's room
+        // CreateAsync would reject it as conflicting with the source.
         var newSessionDto = new SessionDto
         {
             Id = string.Empty, // Clear ID for new session
@@ -969,7 +969,6 @@ public class SessionService : ISessionService
             Type = sourceSession.Type,
             StartDateTime = sourceSession.StartDateTime,
             EndDateTime = sourceSession.EndDateTime,
-            RoomId = sourceSession.RoomId,
             IsActive = false // Start as inactive
         };
 
@@ -978,12 +977,15 @@ public class SessionService : ISessionService
         // Optionally copy presentations
         if (copyPresentations)
         {
-            // Assigning re-parents each presentation, so the copy takes the presentations over and
-            // the source session is left without them.
+            // Each presentation is stored again under a new id and code in the copy, so the source
+            // session keeps its own.
             var sourcePresentations = await GetPresentationsAsync(sourceSessionId, cancellationToken);
             foreach (var presentation in sourcePresentations)
             {
-                await AssignPresentationAsync(Guid.Parse(createdDto.Id), Guid.Parse(presentation.Id), presentation.Order, cancellationToken);
+                presentation.Id = string.Empty;
+                presentation.SessionId = createdDto.Id;
+                presentation.InternalCodeStr = await _internalCodeService.NextAsync(presentation.EventCode, presentation.EventCode, "PE", cancellationToken);
+                await _itemRepository.CreateAsync(PresentationMapper.ToEntity(presentation), cancellationToken);
             }
         }
 
