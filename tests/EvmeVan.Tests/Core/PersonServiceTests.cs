@@ -132,6 +132,7 @@ public class PersonServiceTests : IDisposable
         await _service.UpdateEventAssignmentsAsync(Guid.Parse(cy.Id), [Guid.Parse(one), Guid.Parse(two), Guid.NewGuid()]);
         Assert.Equal(new[] { "EV1", "EV2" }, (await _service.GetEventsByPersonAsync(Guid.Parse(cy.Id))).Select(e => e.EventCode).OrderBy(c => c));
         Assert.Equal(new[] { "EV1", "EV2" }, (await _service.GetAllAsync()).Single().EventCodes.OrderBy(c => c));
+        Assert.Equal(cy.InternalCodeStr, (await _links.GetByItemIdAsync(one)).Single().ParticipantInternalCode);
 
         await _service.UpdateEventAssignmentsAsync(Guid.Parse(cy.Id), [Guid.Parse(two)]);
         Assert.Equal("EV2", Assert.Single(await _service.GetEventsByPersonAsync(Guid.Parse(cy.Id))).EventCode);

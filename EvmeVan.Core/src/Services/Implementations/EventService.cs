@@ -614,7 +614,7 @@ public class EventService : IEventService
             ItemType = eventItem.EntityType,
             ItemTypeName = eventItem.EntityTypeName,
             ParticipantId = participantId.ToString(),
-            ParticipantInternalCode = participant.InternalCode.ToString(),
+            ParticipantInternalCode = participant.InternalCodeStr ?? participant.InternalCode.ToString(),
             ItemParticipantType = (int)participantType,
             ItemParticipantTypeName = participantType.ToString(),
             IsPrimary = 0,

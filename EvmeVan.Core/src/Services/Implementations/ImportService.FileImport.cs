@@ -247,7 +247,7 @@ public partial class ImportService : IImportService
                                 ItemType                    = eventItem.EntityType,
                                 ItemTypeName                = eventItem.EntityTypeName,
                                 ParticipantId               = entityId,
-                                ParticipantInternalCode     = personEntity.InternalCode.ToString(),
+                                ParticipantInternalCode     = personEntity.InternalCodeStr ?? personEntity.InternalCode.ToString(),
                                 ParticipantExternalId       = personEntity.ExternalId,
                                 ItemParticipantType         = (int)ItemParticipantType.Speaker,
                                 ItemParticipantTypeName     = ItemParticipantType.Speaker.ToString(),

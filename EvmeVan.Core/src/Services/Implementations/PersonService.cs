@@ -675,7 +675,7 @@ public class PersonService : IPersonService
                 Id = Guid.NewGuid().ToString(),
                 EventCode = eventItem.EventCode,
                 ParticipantId = personIdStr,
-                ParticipantInternalCode = person.InternalCode.ToString(),
+                ParticipantInternalCode = person.InternalCodeStr ?? person.InternalCode.ToString(),
                 ItemId = eventId,
                 ItemInternalCode = eventItem.InternalCode.ToString(),
                 ItemType = eventItem.EntityType,

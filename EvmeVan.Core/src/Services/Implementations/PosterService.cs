@@ -568,7 +568,7 @@ public class PosterService : IPosterService
             ItemType = poster2.EntityType,
             ItemTypeName = poster2.EntityTypeName,
             ParticipantId = participantId.ToString(),
-            ParticipantInternalCode = participant2.InternalCode.ToString(),
+            ParticipantInternalCode = participant2.InternalCodeStr ?? participant2.InternalCode.ToString(),
             ItemParticipantType = (int)participantType,
             ItemParticipantTypeName = participantType.ToString(),
             Order = order > 0 ? order : null,
